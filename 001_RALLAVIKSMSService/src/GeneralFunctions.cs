@@ -798,7 +798,7 @@ namespace RALLAVIK.SMSService
 
             try
             {
-                fvi = FileVersionInfo.GetVersionInfo(Application.StartupPath + "\\SyteTra.exe");
+                fvi = FileVersionInfo.GetVersionInfo(Application.StartupPath + "\\OPUSSMSService.exe");
             }
             catch
             {

@@ -1,6 +1,7 @@
 using RALLAVIK.SMSServiceClient.ConfigurationNs;
 using SyteTra;
 using SyteTra.General;
+using OPUSSMSService;
 using System;
 using System.Collections.Generic;
 using System.Data;

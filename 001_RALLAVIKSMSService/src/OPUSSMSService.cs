@@ -6,7 +6,7 @@ using System.ServiceModel;
 using System.ServiceProcess;
 using System.Threading;
 using System.Timers;
-using OPUSSMSService.Settings;
+using SyteTra.Settings;
 using RALLAVIK.SMSServiceClient.ServiceContracts;
 
 namespace RALLAVIK.SMSService
@@ -122,6 +122,9 @@ namespace RALLAVIK.SMSService
             try
             {
                 base.OnStart(args);
+                // Settings must load before the interval is read, since the polling interval comes
+                // from the config object, and before the debug log, whose time stamps read it too.
+                SettingsHandler.Initialize();
                 try
                 {
                     // The -debug switch turns on file logging and records every first chance
@@ -137,9 +140,6 @@ namespace RALLAVIK.SMSService
                     }
                 }
                 catch (Exception) { }
-                // Settings must load before the interval is read, since the polling interval comes
-                // from the config object.
-                SettingsHandler.Initialize();
                 timer1.Start();
                 // Replaces the 10 second designer interval with the configured one.
                 timer1.Interval = GetPoolingInterval();
