@@ -499,7 +499,7 @@ namespace RALLAVIK.SMSService
             int toMinute = 0;
 
 
-            if ((ClientSettingsHandler.ConfigObject.SendExceptions & (int) SendExceptions.night) == (int) SendExceptions.night)
+            if ((ClientSettingsHandler.ConfigObject.SendExceptions & (int) SendExceptions.timeInterval) == (int) SendExceptions.timeInterval)
             {
                 fromHour = ClientSettingsHandler.ConfigObject.FromExceptionHour;
                 toHour = ClientSettingsHandler.ConfigObject.ToExceptionHour;
@@ -744,7 +744,7 @@ namespace RALLAVIK.SMSService
 
             // check exceptions
             int sendexeptionMode = ClientSettingsHandler.ConfigObject.SendExceptions; 
-            if ((sendexeptionMode & (int)SendExceptions.night) == (int)SendExceptions.night)
+            if ((sendexeptionMode & (int)SendExceptions.timeInterval) == (int)SendExceptions.timeInterval)
             {
                 pauseAtNight = true;
                 String fromHour = ClientSettingsHandler.ConfigObject.FromExceptionHour;

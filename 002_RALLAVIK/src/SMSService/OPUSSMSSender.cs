@@ -8,6 +8,7 @@ using System.Web;
 using System.Data;
 using RALLAVIK.SMSServiceClient;
 using System.Collections.Generic;
+using ClientSettings = RALLAVIK.SMSServiceClient.ClientSettings;
 namespace RALLAVIK.SMSService
 {
     class OPUSSMSSender

@@ -11,7 +11,6 @@ using System.Windows.Forms;
 using System.Globalization;
 using RALLAVIK.SMSService;
 using RALLAVIK.SMSServiceClient.ClientSettings;
-using RALLAVIK.SMSServiceClient.Datalayer;
 using RALLAVIK.SMSServiceClient.Messages;
 using RALLAVIK.SMSServiceClient.Properties;
 
