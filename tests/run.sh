@@ -11,7 +11,7 @@ results=$(mktemp -d)
 status=0
 for dll in tests/*/bin/Debug/*.Tests.dll; do
   name=$(basename "$dll" .dll)
-  xvfb-run -a mono "$runner" "$dll" -noshadow -parallel none -xml "$results/$name.xml" || status=1
+  xvfb-run -a mono "$runner" "$dll" -noshadow -appdomains required -parallel none -xml "$results/$name.xml" || status=1
 done
 passed=0; failed=0
 for xml in "$results"/*.xml; do
