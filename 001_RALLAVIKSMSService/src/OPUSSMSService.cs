@@ -117,6 +117,20 @@ namespace RALLAVIK.SMSService
 
         }
 
+        protected override void OnContinue()
+        {
+            try
+            {
+                base.OnContinue();
+                timer1.Start();
+            }
+            catch (Exception ex)
+            {
+                HandleError(ex);
+            }
+
+        }
+
         protected override void OnStart(string[] args)
         {
             try

@@ -2,6 +2,7 @@
 // the booking system's SMS programs to SQLite, one file per database in a data folder.
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -56,12 +57,13 @@ namespace StandIn.SqlServer
         }
 
         /// <summary>
-        /// SqlServerStandIn.exe [--port N] [--data FOLDER] [--create NAME --script FILE]
+        /// SqlServerStandIn.exe [--port N] [--data FOLDER] [--create NAME --script FILE [--script FILE...]]
         /// </summary>
         public static void Main(string[] args)
         {
             int port = 14330;
-            string data = "sqldata", create = null, script = null;
+            string data = "sqldata", create = null;
+            var scripts = new System.Collections.Generic.List<string>();
             for (int i = 0; i + 1 < args.Length; i += 2)
             {
                 switch (args[i])
@@ -69,15 +71,15 @@ namespace StandIn.SqlServer
                     case "--port": port = int.Parse(args[i + 1]); break;
                     case "--data": data = args[i + 1]; break;
                     case "--create": create = args[i + 1]; break;
-                    case "--script": script = args[i + 1]; break;
-                    default: Console.Error.WriteLine("Usage: SqlServerStandIn.exe [--port N] [--data FOLDER] [--create NAME --script FILE]"); return;
+                    case "--script": scripts.Add(args[i + 1]); break;
+                    default: Console.Error.WriteLine("Usage: SqlServerStandIn.exe [--port N] [--data FOLDER] [--create NAME --script FILE [--script FILE...]]"); return;
                 }
             }
             var server = new Server(port, data);
             if (create != null)
             {
                 SqlFunctions.Register();
-                server.CreateDatabase(create, script == null ? null : File.ReadAllText(script));
+                server.CreateDatabase(create, string.Join("\nGO\n", scripts.Select(File.ReadAllText)));
                 Console.WriteLine("Database {0} made in {1}", create, server.DatabaseFile(create));
             }
             server.Start();
@@ -92,7 +94,6 @@ namespace StandIn.SqlServer
             {
                 engine.Execute("CREATE DATABASE [" + name + "]", null);
             }
-            if (script == null) return;
             using (var engine = new SqlEngine(this, name))
             {
                 foreach (string batch in System.Text.RegularExpressions.Regex.Split(script, @"^\s*GO\s*$",

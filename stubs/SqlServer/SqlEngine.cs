@@ -1,6 +1,6 @@
 // Stand-in for SQL Server: runs a T-SQL batch on one database's SQLite file. It knows the T-SQL
 // that the programs send: statements without separators, IF / ELSE with BEGIN / END blocks and
-// EXISTS, [bracketed] names, N'...' literals, TOP n, @@IDENTITY, sys.columns, OBJECT_ID,
+// EXISTS, [bracketed] names, N'...' and 0x... literals, TOP n, @@IDENTITY, sys.columns, OBJECT_ID,
 // master..sysdatabases, CREATE DATABASE and CREATE TABLE with IDENTITY.
 using System;
 using System.Collections.Generic;
@@ -147,6 +147,14 @@ namespace StandIn.SqlServer
                     int j = i + 1;
                     while (j < sql.Length && (char.IsLetterOrDigit(sql[j]) || sql[j] == '_' || sql[j] == '@' || sql[j] == '$' || sql[j] == '#')) j++;
                     toks.Add(new Tok(c == '@' ? K.Param : K.Word, sql.Substring(i, j - i)));
+                    i = j;
+                    continue;
+                }
+                if (c == '0' && i + 1 < sql.Length && (sql[i + 1] == 'x' || sql[i + 1] == 'X'))
+                {
+                    int j = i + 2;
+                    while (j < sql.Length && Uri.IsHexDigit(sql[j])) j++;
+                    toks.Add(new Tok(K.Str, "X'" + sql.Substring(i + 2, j - i - 2) + "'"));
                     i = j;
                     continue;
                 }
