@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Text;
 using System.Threading;
+using RALLAVIK.SMSServiceClient.ConfigurationNs;
 
 namespace OPUSSMS.Tests
 {
@@ -16,13 +17,27 @@ namespace OPUSSMS.Tests
         private readonly Process _process;
         private readonly StringBuilder _output = new StringBuilder();
 
-        public ServiceProcess(params string[] args)
+        public ServiceProcess(params string[] args) : this(null, args)
+        {
+        }
+
+        /// <summary>
+        /// Starts with these settings in the settings file, and the gateway addresses of the
+        /// shipped config moved to the test gateways' ports.
+        /// </summary>
+        public ServiceProcess(SmsServiceConfiguration settings, params string[] args)
         {
             Folder = Path.Combine(Path.GetTempPath(), "opussms-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Folder);
             string bin = Path.GetDirectoryName(typeof(RALLAVIK.SMSService.OPUSSMSService).Assembly.Location);
             foreach (string file in new[] { "OPUSSMSService.exe", "OPUSSMSService.exe.config" })
                 File.Copy(Path.Combine(bin, file), Path.Combine(Folder, file));
+            if (settings != null)
+            {
+                File.WriteAllText(SettingsFile, settings.ObjectAsXml());
+                string config = Path.Combine(Folder, "OPUSSMSService.exe.config");
+                File.WriteAllText(config, File.ReadAllText(config).Replace(":8021/", ":18021/").Replace(":8022/", ":18022/"));
+            }
 
             var info = new ProcessStartInfo("script", "-qfec \"mono OPUSSMSService.exe " + string.Join(" ", args) + "\" /dev/null")
             {

@@ -24,11 +24,14 @@ namespace OPUSSMS.Tests
         public readonly DatabaseConfiguration Config;
         public readonly string ConnectionString;
 
-        public TestDatabase()
+        /// <param name="data">a script of tests/data run after the schema</param>
+        public TestDatabase(string data = null)
         {
             StandIn.SqlServer.Server server = SqlServer.Value;
             string name = "Salon" + Guid.NewGuid().ToString("N").Substring(0, 8);
-            server.CreateDatabase(name, File.ReadAllText(Path.Combine(Path.GetDirectoryName(typeof(TestDatabase).Assembly.Location), "schema.sql")));
+            string folder = Path.GetDirectoryName(typeof(TestDatabase).Assembly.Location);
+            server.CreateDatabase(name, File.ReadAllText(Path.Combine(folder, "schema.sql")) +
+                (data == null ? "" : "\nGO\n" + File.ReadAllText(Path.Combine(folder, data))));
             Config = new DatabaseConfiguration { Server = "127.0.0.1," + server.Port, Database = name, Username = "sa", Password = "x" };
             ConnectionString = OPUSSMSDataAccess.GetConnectionString(Config);
             SettingsHandler.ConfigObject = new SmsServiceConfiguration();
@@ -68,13 +71,28 @@ namespace OPUSSMS.Tests
             return cmd;
         }
 
+        /// <summary>Adds a business's SMSSettings row, its secret as the cipher the service decrypts.</summary>
+        public void AddSettings(int businessId, short supplier, string secret, bool active = true)
+        {
+            byte[] cipher = System.Text.Encoding.Default.GetBytes(RALLAVIK.Crypto.Blowfish.Encrypt("<settings-encryption-key>", secret));
+            Execute("INSERT INTO SMSSettings (Business_ID, SMS_SupplierId, SenderID, LinkMobilityUserName, LinkMobilityServiceId, LinkMobilityPassword, Active) " +
+                "VALUES (@p0, @p1, @p2, @p3, @p4, @p5, @p6)", businessId, supplier, supplier == 1 ? cipher : null,
+                supplier == 2 ? TestGateways.LinkMobilityUser : null, supplier == 2 ? (object)TestGateways.LinkMobilityServiceId : null,
+                supplier == 2 ? cipher : null, active);
+        }
+
+        public short Status(int smsId)
+        {
+            return (short)Scalar("SELECT Status FROM SMS WHERE SMSID = @p0", smsId);
+        }
+
         /// <summary>Adds an SMS; returns its SMSID.</summary>
         public int AddSms(int businessId, string receiver, short status = 1, DateTime? scheduled = null, DateTime? expire = null,
             bool requiresReply = false, DateTime? sent = null, long? externalId = null, short? supplier = null, int customerId = 0)
         {
             DateTime now = DateTime.Now;
             Execute("INSERT INTO SMS (Type, RequiresReply, Created, Scheduled, Expire, Sent, Status, Receiver, Sender, Message, " +
-                    "ExternalID, Business_ID, SMS_SupplierId, Customer_ID) VALUES (1, @p0, @p1, @p2, @p3, @p4, @p5, @p6, 'Salon', 'Your booking', @p7, @p8, @p9, @p10)",
+                    "ExternalID, Business_ID, SMS_SupplierId, Customer_ID) VALUES (1, @p0, @p1, @p2, @p3, @p4, @p5, @p6, 'Salon', 'Booking', @p7, @p8, @p9, @p10)",
                 requiresReply, now.AddDays(-1), scheduled ?? now.AddMinutes(-10), expire ?? now.AddHours(5), sent, status, receiver,
                 externalId, businessId, supplier, customerId);
             return (int)Scalar("SELECT max(SMSID) FROM SMS");
