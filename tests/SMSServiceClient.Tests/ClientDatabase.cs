@@ -28,11 +28,16 @@ namespace SMSServiceClient.Tests
 
         public void Execute(string sql)
         {
+            Scalar(sql);
+        }
+
+        public object Scalar(string sql)
+        {
             using (var c = new SqlConnection(string.Format("Data Source={0};Initial Catalog={1};User ID=sa;Pwd=x", Config.Server, Config.Database)))
             using (var cmd = new SqlCommand(sql, c))
             {
                 c.Open();
-                cmd.ExecuteNonQuery();
+                return cmd.ExecuteScalar();
             }
         }
 
