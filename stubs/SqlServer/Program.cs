@@ -96,7 +96,7 @@ namespace StandIn.SqlServer
             }
             using (var engine = new SqlEngine(this, name))
             {
-                foreach (string batch in System.Text.RegularExpressions.Regex.Split(script, @"^\s*GO\s*$",
+                foreach (string batch in System.Text.RegularExpressions.Regex.Split(script ?? "", @"^\s*GO\s*$",
                     System.Text.RegularExpressions.RegexOptions.Multiline | System.Text.RegularExpressions.RegexOptions.IgnoreCase))
                 {
                     foreach (var result in engine.Execute(batch, null))

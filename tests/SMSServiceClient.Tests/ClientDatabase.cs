@@ -17,10 +17,11 @@ namespace SMSServiceClient.Tests
 
         public readonly DatabaseConfiguration Config;
 
-        public ClientDatabase()
+        /// <param name="schema">false: an empty database, without the SMS tables</param>
+        public ClientDatabase(bool schema = true)
         {
             string name = "Salon" + Guid.NewGuid().ToString("N").Substring(0, 8);
-            SqlServer.Value.CreateDatabase(name, File.ReadAllText(Path.Combine(Path.GetDirectoryName(typeof(ClientDatabase).Assembly.Location), "schema.sql")));
+            SqlServer.Value.CreateDatabase(name, schema ? File.ReadAllText(Path.Combine(Path.GetDirectoryName(typeof(ClientDatabase).Assembly.Location), "schema.sql")) : null);
             Config = new DatabaseConfiguration { Server = Server, Database = name, Username = "sa", Password = "x" };
         }
 

@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.Linq;
 using RALLAVIK.SMSService;
 using RALLAVIK.SMSServiceClient.ClientSettings;
 using RALLAVIK.SMSServiceClient.ConfigurationNs;
@@ -24,6 +26,19 @@ namespace SMSServiceClient.Tests
             List<DatabaseConfiguration> failed;
             Assert.Equal(3, new GeneralFunctions().GetNumSMStoSend(out failed));
             Assert.Equal(new[] { missing }, failed);
+        }
+
+        [Fact]
+        public void DatabaseListOfAServerLeavesOutTheSystemDatabases()
+        {
+            var first = new ClientDatabase();
+            var second = new ClientDatabase(false);
+            List<string> names = new GeneralFunctions().GetDatabaseList(
+                string.Format("Data Source={0};Initial Catalog=Master;User ID=sa;Pwd=x", ClientDatabase.Server));
+            Assert.Contains(first.Config.Database, names);
+            Assert.Contains(second.Config.Database, names);
+            Assert.DoesNotContain("master", names);
+            Assert.Equal(names.OrderBy(n => n, StringComparer.CurrentCulture), names);
         }
     }
 }
