@@ -25,12 +25,6 @@ namespace StandIn.Gateways
             _linkMobility.Open();
         }
 
-        public void Stop()
-        {
-            _twentyFirst.Stop();
-            _linkMobility.Close();
-        }
-
         /// <summary>
         /// GatewaysStandIn.exe [--twentyfirst-port 8021] [--linkmobility-port 8022]
         ///     [--twentyfirst REMOTEID[,REMOTEID...]] [--linkmobility USER:PASSWORD:SERVICEID[,...]]

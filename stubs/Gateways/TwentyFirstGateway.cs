@@ -39,11 +39,6 @@ namespace StandIn.Gateways
             }) { IsBackground = true }.Start();
         }
 
-        public void Stop()
-        {
-            _listener.Stop();
-        }
-
         /// <summary>The query as the service sends it: values URL-encoded in the default code page.</summary>
         private static NameValueCollection Query(Uri url)
         {

@@ -41,11 +41,6 @@ namespace StandIn.SqlServer
             accept.Start();
         }
 
-        public void Stop()
-        {
-            _listener.Stop();
-        }
-
         public string DatabaseFile(string name)
         {
             return Path.Combine(DataFolder, name + ".db");
