@@ -37,6 +37,7 @@ namespace SMSServiceClient.Tests
         public void ManagerButtonsAndTrayMenuStartPauseContinueAndStopTheService()
         {
             using (new ScmStandIn(ScmStandIn.Settings()))
+            using (new Dialogs())
             using (var main = new frmMain(true))
             {
                 var controller = new SMSServiceController(SystemInformation.ComputerName);
@@ -80,6 +81,7 @@ namespace SMSServiceClient.Tests
             SmsServiceConfiguration settings = ScmStandIn.Settings(db.Config);
             settings.IsInTestMode = true;
             using (new ScmStandIn(settings))
+            using (new Dialogs())
             using (var main = new frmMain(true))
             {
                 var controller = new SMSServiceController(SystemInformation.ComputerName);
@@ -99,6 +101,7 @@ namespace SMSServiceClient.Tests
         public void AutoStartBoxShowsAndChangesTheStartMode()
         {
             using (new ScmStandIn(ScmStandIn.Settings()))
+            using (new Dialogs())
             using (var main = new frmMain(true))
             {
                 var controller = new SMSServiceController(SystemInformation.ComputerName);
@@ -126,6 +129,7 @@ namespace SMSServiceClient.Tests
         {
             CultureInfo before = Thread.CurrentThread.CurrentUICulture;
             using (new ScmStandIn(ScmStandIn.Settings()))
+            using (new Dialogs())
             using (var main = new frmMain(true))
             using (var client = new frmSMSClient(new SMSServiceController(SystemInformation.ComputerName), main))
             {

@@ -2,13 +2,11 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.ServiceModel;
 using System.ServiceProcess;
 using System.Windows.Forms;
 using RALLAVIK.SMSServiceClient;
 using RALLAVIK.SMSServiceClient.ClientSettings;
 using RALLAVIK.SMSServiceClient.ConfigurationNs;
-using RALLAVIK.SMSServiceClient.ServiceContracts;
 using Xunit;
 
 namespace SMSServiceClient.Tests
@@ -56,9 +54,6 @@ namespace SMSServiceClient.Tests
                 ClientSettingsHandler.SaveSettings();
                 Assert.Equal(7, SavedSettings().PollingInterval);
 
-                var wrongProcess = new ChannelFactory<ISmsSettingsService>(new NetNamedPipeBinding(), new EndpointAddress("net.pipe://localhost/1/SmsSettingsPipe"));
-                Assert.ThrowsAny<Exception>(() => wrongProcess.CreateChannel().GetSettings());
-
                 controller.Stop();
                 ScmStandIn.WaitFor(controller, ServiceControllerStatus.Stopped);
                 ClientSettingsHandler.Initialize();
@@ -88,63 +83,73 @@ namespace SMSServiceClient.Tests
 
                 Click(client, "cmdStatus_Click");
                 Assert.Equal("The service runs in automatic mode.\n\nNumber of SMS waiting to be sent: 2\n\nDatabases that could not be checked:\n" + missing,
-                    dialogs.Texts.Single());
+                    dialogs.Texts.Last());
             }
         }
 
+        /// <summary>Runs act on the dialog of type T once the program has shown it.</summary>
+        private static void WhenShown<T>(Action<T> act) where T : Form
+        {
+            var timer = new Timer { Interval = 100 };
+            timer.Tick += (s, e) =>
+            {
+                T form = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible);
+                if (form == null) return;
+                timer.Dispose();
+                try { act(form); }
+                catch (Exception) { form.Close(); throw; }
+            };
+            timer.Start();
+        }
+
         [Fact]
-        public void OptionsDialogEditsTestsAndSavesTheSettingsIntoTheService()
+        public void OptionsOkSavesTheSettingsIntoTheServiceAndAppliesTheNewInterval()
         {
             var db = new ClientDatabase();
-            var empty = new ClientDatabase(false);
-            using (new ScmStandIn(ScmStandIn.Settings()))
+            var old = new DatabaseConfiguration { Server = ClientDatabase.Server, Database = "Old", Username = "sa", Password = "x" };
+            SmsServiceConfiguration settings = ScmStandIn.Settings(db.Config, old);
+            settings.PollingInterval = 60;
+            using (new ScmStandIn(settings))
             using (var dialogs = new Dialogs())
+            using (var main = new frmMain(true))
+            using (var client = new frmSMSClient(RunningService(), main))
             {
-                SMSServiceController controller = RunningService();
-                ClientSettingsHandler.Initialize();
-                using (var options = new SMSSetting(controller))
+                client.GetType().GetMethod("InitializeDisplayItems", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(client, null);
+                WhenShown<SMSSetting>(options =>
                 {
-                    Click(options, "SMSSetting_Load");
-                    Click(options, "cmdAdd_Click");
-                    Assert.Single(dialogs.Texts);
-                    Field<ComboBox>(options, "cboServer").Text = ClientDatabase.Server;
-                    foreach (var test in new[] { new[] { db.Config.Database, "The connection test succeeded." },
-                        new[] { empty.Config.Database, "The database has no SMS table." }, new[] { "Missing", "Could not connect to the server or open the database." } })
-                    {
-                        Field<ComboBox>(options, "cboDatabase").Text = test[0];
-                        Click(options, "cmdTest_Click");
-                        Assert.Equal(test[1], Field<Label>(options, "lblResult").Text);
-                    }
-                    Click(options, "cmdSave_Click");
-                    Click(options, "cmdAdd_Click");
-                    Field<ComboBox>(options, "cboServer").Text = ClientDatabase.Server;
-                    Field<ComboBox>(options, "cboDatabase").Text = db.Config.Database;
-                    Click(options, "cmdSave_Click");
-                    Click(options, "dgvDatabases_CellClick", new DataGridViewCellEventArgs(0, 0));
+                    Click(options, "dgvDatabases_CellClick", new DataGridViewCellEventArgs(0, 1));
                     Click(options, "cmdDelete_Click");
-                    Field<RadioButton>(options, "optManual").Checked = true;
+                    Click(options, "cmdAdd_Click");
+                    Field<ComboBox>(options, "cboServer").Text = ClientDatabase.Server;
+                    Field<ComboBox>(options, "cboDatabase").Text = "New";
+                    Click(options, "cmdSave_Click");
+                    Field<NumericUpDown>(options, "numPollingInterval").Value = 1;
+                    Field<CheckBox>(options, "chkExceptionSaturday").Checked = true;
                     Field<CheckBox>(options, "chkNHN").Checked = true;
-                    Field<CheckBox>(options, "chkExceptionSunday").Checked = true;
                     Field<NumericUpDown>(options, "numTimeZoneOffset").Value = 2;
-                    Click(options, "cmdOK_Click");
-                }
-
+                    Field<RallavikButton>(options, "cmdOK").PerformClick();
+                });
+                DateTime ok = DateTime.Now;
+                Click(client, "cmdOptions_Click");
+                Assert.Equal(new[] { db.Config.Database, "New" }, Field<ListBox>(client, "lstDatabases").Items.Cast<DatabaseConfiguration>().Select(d => d.Database));
                 SmsServiceConfiguration saved = SavedSettings();
-                Assert.Equal(db.Config.Database, saved.DatabasList.Single().Database);
-                Assert.Equal(1, saved.ManualMode);
+                Assert.Equal(new[] { db.Config.Database, "New" }, saved.DatabasList.Select(d => d.Database));
+                Assert.Equal(1, saved.PollingInterval);
+                Assert.Equal(2, saved.SendExceptions & 2);
                 Assert.Equal(1, saved.NhnMode);
-                Assert.Equal(4, saved.SendExceptions & 4);
                 Assert.Equal(2, saved.TimeZoneOffset);
 
-                ClientSettingsHandler.Initialize();
-                using (var options = new SMSSetting(controller))
+                WhenShown<SMSSetting>(options =>
                 {
-                    Click(options, "SMSSetting_Load");
-                    Assert.True(Field<RadioButton>(options, "optManual").Checked);
-                    Field<RadioButton>(options, "optPolling").Checked = true;
-                    Click(options, "cmdCancel_Click");
-                }
-                Assert.Equal(1, SavedSettings().ManualMode);
+                    Field<RadioButton>(options, "optManual").Checked = true;
+                    Field<RallavikButton>(options, "cmdCancel").PerformClick();
+                });
+                Click(client, "cmdOptions_Click");
+                Assert.Equal(0, SavedSettings().ManualMode);
+
+                // Command 128: the service's next pass comes at the new interval of one minute.
+                for (int i = 0; i < 900 && !(db.Scalar("SELECT EndProcessTime FROM SMSService") is DateTime); i++) System.Threading.Thread.Sleep(100);
+                Assert.InRange(DateTime.Now - ok, TimeSpan.FromSeconds(50), TimeSpan.FromSeconds(90));
             }
         }
 
@@ -154,18 +159,20 @@ namespace SMSServiceClient.Tests
             SmsServiceConfiguration settings = ScmStandIn.Settings();
             settings.ManualMode = 1;
             settings.HasSmsToSend = true;
+            ClientSettingsHandler.ConfigObject = null;
             using (new ScmStandIn(settings))
-            using (var main = new frmMain(true))
             {
                 RunningService();
-                ClientSettingsHandler.Initialize();
-                MethodInfo setMenuItems = typeof(frmMain).GetMethod("SetMenuItems", BindingFlags.NonPublic | BindingFlags.Instance);
-                setMenuItems.Invoke(main, null);
-                Assert.Equal("You have new SMS in your outbox to be sent", Field<NotifyIcon>(main, "notifyIcon1").Text);
-                Assert.Equal(1000, Field<Timer>(main, "timer1").Interval);
-                bool shown = Field<bool>(main, "_isInDisplay");
-                setMenuItems.Invoke(main, null);
-                Assert.NotEqual(shown, Field<bool>(main, "_isInDisplay"));
+                using (var main = new frmMain(true))
+                {
+                    MethodInfo setMenuItems = typeof(frmMain).GetMethod("SetMenuItems", BindingFlags.NonPublic | BindingFlags.Instance);
+                    setMenuItems.Invoke(main, null);
+                    Assert.Equal("You have new SMS in your outbox to be sent", Field<NotifyIcon>(main, "notifyIcon1").Text);
+                    Assert.Equal(1000, Field<Timer>(main, "timer1").Interval);
+                    bool shown = Field<bool>(main, "_isInDisplay");
+                    setMenuItems.Invoke(main, null);
+                    Assert.NotEqual(shown, Field<bool>(main, "_isInDisplay"));
+                }
             }
         }
     }

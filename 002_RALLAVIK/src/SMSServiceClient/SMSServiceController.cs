@@ -139,6 +139,11 @@ namespace RALLAVIK.SMSServiceClient
             // Windows accepts custom service commands only in the range 128 to 255.
             _serviceController.ExecuteCommand(130);
         }
+        internal void ExecuteCommandIntervalChanged()
+        {
+            // Makes the service take the new PollingInterval at once.
+            _serviceController.ExecuteCommand(128);
+        }
         internal void Clear()
         {
             // After this call the instance must not be used again, because every member

@@ -350,7 +350,6 @@ namespace RALLAVIK.SMSServiceClient
             // 
             this.cmdOK.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Right)));
             this.cmdOK.BackColor = System.Drawing.Color.Transparent;
-            this.cmdOK.DialogResult = System.Windows.Forms.DialogResult.OK;
             this.cmdOK.DockingControl = null;
             this.cmdOK.Location = new System.Drawing.Point(372, 348);
             this.cmdOK.Name = "cmdOK";
@@ -945,11 +944,18 @@ namespace RALLAVIK.SMSServiceClient
             tmpConfigObject.AdjustForDST = chkAdjustForDST.Checked;
 
             // The edited object replaces the handler's settings object before SaveSettings writes
-            // it out.
+            // it out. A running service then applies a changed interval at once (command 128).
+            bool intervalChanged = ClientSettings.ClientSettingsHandler.ConfigObject.PollingInterval != tmpConfigObject.PollingInterval;
             ClientSettings.ClientSettingsHandler.ConfigObject = tmpConfigObject;
             ClientSettings.ClientSettingsHandler.SaveSettings();
+            if (intervalChanged && _serviceController.Status == System.ServiceProcess.ServiceControllerStatus.Running)
+            {
+                _serviceController.ExecuteCommandIntervalChanged();
+            }
 
-            Close();
+            // Set here rather than on the button: Mono raises the closing events as soon as a modal
+            // form's DialogResult is set, which would drop tmpConfigObject before this handler ran.
+            DialogResult = DialogResult.OK;
         }
 
         /// <summary>

@@ -65,6 +65,12 @@ namespace RALLAVIK.SMSServiceClient
                 {
                     OpenSMSClient();
                 }
+                else
+                {
+                    // The manager window loads the settings itself; the tray alone needs them for
+                    // Options and the manual-mode blink.
+                    ClientSettingsHandler.Initialize();
+                }
             }
             catch (Exception ex)
             {
