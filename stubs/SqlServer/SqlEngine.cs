@@ -13,7 +13,7 @@ using Mono.Data.Sqlite;
 
 namespace StandIn.SqlServer
 {
-    public enum SqlType { Int, SmallInt, BigInt, TinyInt, Bit, NVarChar, VarBinary, DateTime, SmallDateTime, Float }
+    public enum SqlType { Int, SmallInt, BigInt, Bit, NVarChar, VarBinary, DateTime, SmallDateTime }
 
     public class SqlError : Exception
     {
@@ -51,7 +51,7 @@ namespace StandIn.SqlServer
             public override string ToString() { return Text; }
         }
 
-        private static readonly string[] StatementStarts = { "SELECT", "INSERT", "UPDATE", "DELETE", "IF", "BEGIN", "END", "ELSE", "CREATE", "USE", "SET", "DECLARE", "EXEC", "EXECUTE" };
+        private static readonly string[] StatementStarts = { "SELECT", "INSERT", "UPDATE", "DELETE", "IF", "BEGIN", "END", "ELSE", "CREATE", "SET", "DECLARE", "EXEC", "EXECUTE" };
 
         private readonly Server _server;
         private SqliteConnection _connection;
@@ -67,7 +67,6 @@ namespace StandIn.SqlServer
         {
             if (!_server.DatabaseExists(database))
                 throw new SqlError(4060, string.Format("Cannot open database \"{0}\" requested by the login. The login failed.", database));
-            if (_connection != null) _connection.Dispose();
             bool master = string.Equals(database, "master", StringComparison.OrdinalIgnoreCase);
             _connection = new SqliteConnection("Data Source=" + (master ? ":memory:" : _server.DatabaseFile(database)) + ";Version=3");
             _connection.Open();
@@ -181,7 +180,7 @@ namespace StandIn.SqlServer
 
         /// <summary>
         /// The tokens of one plain statement from pos: up to a ';' or the next statement's keyword
-        /// outside parentheses (a SELECT inside INSERT ... SELECT or after UNION stays).
+        /// outside parentheses (a SELECT inside INSERT ... SELECT stays).
         /// </summary>
         private static List<Tok> TakeStatement(List<Tok> toks, ref int pos)
         {
@@ -201,9 +200,7 @@ namespace StandIn.SqlServer
                     else if (cases > 0 && t.Is("END")) cases--;
                     else if (cases == 0 && IsStatementStart(t) && !t.Is("SET"))
                     {
-                        Tok prev = list[list.Count - 1];
-                        bool partOfThis = t.Is("SELECT") && ((insert && !values) || prev.Is("UNION") || prev.Is("ALL") || prev.Is("EXCEPT") || prev.Is("INTERSECT"));
-                        if (!partOfThis) break;
+                        if (!(t.Is("SELECT") && insert && !values)) break;
                     }
                 }
                 list.Add(t);
@@ -300,11 +297,6 @@ namespace StandIn.SqlServer
                 using (var c = new SqliteConnection("Data Source=" + _server.DatabaseFile(name) + ";Version=3")) { c.Open(); }
                 return new StatementResult();
             }
-            if (verb == "USE")
-            {
-                Open(Unquote(t[1].Text));
-                return new StatementResult();
-            }
             if (verb == "SET" || verb == "DECLARE") return new StatementResult();
 
             string sql = verb == "CREATE" ? RewriteCreate(t) : Rewrite(t);
@@ -373,14 +365,12 @@ namespace StandIn.SqlServer
         {
             if (decl.StartsWith("smallint")) return SqlType.SmallInt;
             if (decl.StartsWith("bigint")) return SqlType.BigInt;
-            if (decl.StartsWith("tinyint")) return SqlType.TinyInt;
             if (decl.StartsWith("int")) return SqlType.Int;
             if (decl.StartsWith("bit")) return SqlType.Bit;
             if (decl.StartsWith("smalldatetime")) return SqlType.SmallDateTime;
             if (decl.StartsWith("datetime")) return SqlType.DateTime;
             if (decl.StartsWith("image") || decl.StartsWith("varbinary") || decl.StartsWith("binary")) return SqlType.VarBinary;
             if (decl.StartsWith("nvarchar") || decl.StartsWith("varchar") || decl.StartsWith("nchar") || decl.StartsWith("char") || decl.StartsWith("ntext")) return SqlType.NVarChar;
-            if (decl.StartsWith("float") || decl.StartsWith("real") || decl.StartsWith("double")) return SqlType.Float;
             return null;
         }
 
@@ -389,7 +379,6 @@ namespace StandIn.SqlServer
             if (values.Count == 0) return SqlType.NVarChar;
             if (values.All(v => v is long || v is int || v is short || v is bool))
                 return values.All(v => Convert.ToInt64(v) >= int.MinValue && Convert.ToInt64(v) <= int.MaxValue) ? SqlType.Int : SqlType.BigInt;
-            if (values.All(v => v is double || v is float || v is decimal || v is long)) return SqlType.Float;
             if (values.All(v => v is byte[])) return SqlType.VarBinary;
             if (values.All(v => v is DateTime || (v is string && Regex.IsMatch((string)v, @"^\d{4}-\d\d-\d\dT\d\d:\d\d:\d\d")))) return SqlType.DateTime;
             return SqlType.NVarChar;
@@ -404,7 +393,6 @@ namespace StandIn.SqlServer
                 case SqlType.VarBinary: return v is byte[] ? v : Encoding.Default.GetBytes(Convert.ToString(v, CultureInfo.InvariantCulture));
                 case SqlType.DateTime:
                 case SqlType.SmallDateTime: return SqlFunctions.ToDateTime(v);
-                case SqlType.Float: return Convert.ToDouble(v, CultureInfo.InvariantCulture);
                 default: return Convert.ToInt64(v, CultureInfo.InvariantCulture);
             }
         }

@@ -10,7 +10,7 @@ namespace StandIn.SqlServer
 {
     public sealed class TdsSession
     {
-        private const byte SqlBatch = 0x01, Rpc = 0x03, Attention = 0x06, Transaction = 0x0E, Login7 = 0x10, PreLogin = 0x12;
+        private const byte SqlBatch = 0x01, Rpc = 0x03, Attention = 0x06, Login7 = 0x10, PreLogin = 0x12;
         private static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
 
         private readonly Server _server;
@@ -364,12 +364,10 @@ namespace StandIn.SqlServer
                 w.Write((ushort)0x0001);
                 switch (c.Type)
                 {
-                    case SqlType.TinyInt: w.Write((byte)0x26); w.Write((byte)1); break;
                     case SqlType.SmallInt: w.Write((byte)0x26); w.Write((byte)2); break;
                     case SqlType.Int: w.Write((byte)0x26); w.Write((byte)4); break;
                     case SqlType.BigInt: w.Write((byte)0x26); w.Write((byte)8); break;
                     case SqlType.Bit: w.Write((byte)0x68); w.Write((byte)1); break;
-                    case SqlType.Float: w.Write((byte)0x6D); w.Write((byte)8); break;
                     case SqlType.DateTime: w.Write((byte)0x6F); w.Write((byte)8); break;
                     case SqlType.SmallDateTime: w.Write((byte)0x6F); w.Write((byte)4); break;
                     case SqlType.VarBinary: w.Write((byte)0xA5); w.Write((ushort)8000); break;
@@ -405,12 +403,10 @@ namespace StandIn.SqlServer
             if (isNull) { w.Write((byte)0); return; }
             switch (type)
             {
-                case SqlType.TinyInt: w.Write((byte)1); w.Write((byte)(long)v); break;
                 case SqlType.SmallInt: w.Write((byte)2); w.Write((short)(long)v); break;
                 case SqlType.Int: w.Write((byte)4); w.Write((int)(long)v); break;
                 case SqlType.BigInt: w.Write((byte)8); w.Write((long)v); break;
                 case SqlType.Bit: w.Write((byte)1); w.Write((byte)((long)v != 0 ? 1 : 0)); break;
-                case SqlType.Float: w.Write((byte)8); w.Write((double)v); break;
                 case SqlType.DateTime:
                     {
                         var d = (DateTime)v;

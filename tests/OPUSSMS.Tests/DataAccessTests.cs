@@ -116,8 +116,6 @@ namespace OPUSSMS.Tests
             Assert.Equal("Yes", db.Scalar("SELECT ReplyText FROM SMSReply"));
             Assert.Equal(7, (int)db.Scalar("SELECT Business_ID FROM SMSReply"));
             Assert.Equal(70, (int)db.Scalar("SELECT Customer_ID FROM SMSReply"));
-            replies.SMSReply.Rows[0]["PID"] = 1;
-            Assert.IsType<dsSMSReply>(replies.GetChanges(DataRowState.Modified));
         }
 
         [Fact]

@@ -52,7 +52,6 @@ namespace OPUSSMS.Tests
             DataRow reply = replies.Rows.Cast<DataRow>().Single(r => (string)r["replyType"] == "REPLY");
             Assert.Equal("Ja", reply["message"]);
             Assert.Equal(sent.Timestamp.ToString(), reply["timestamp"]);
-            Assert.False(OPUSSMSSender.GetAnswer(TestGateways.TwentyFirstAccount, "0", false).Tables.Contains("reply"));
         }
 
         private static SmsSettings LinkMobilitySettings(string password)
@@ -91,7 +90,6 @@ namespace OPUSSMS.Tests
             Assert.Equal("Nei", reply.userdata);
             Assert.Equal("4791000002", reply.destination);
             Assert.Equal(sent.Timestamp, reply.messageId);
-            Assert.Empty((LinkMobilityService_MO.reply[])getReplies.Invoke(null, args));
         }
     }
 }

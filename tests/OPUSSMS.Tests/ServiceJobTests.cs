@@ -89,6 +89,7 @@ namespace OPUSSMS.Tests
                 Assert.Equal(1, db.Status(sms));
                 Assert.Equal(2, (int)db.Scalar("SELECT SMSMode FROM SMSService"));
                 Assert.Equal("01:00", db.Scalar("SELECT PauseFromTime FROM SMSService"));
+                Assert.Equal(true, db.Scalar("SELECT PauseAtNight FROM SMSService"));
 
                 SettingsHandler.ConfigObject.SendExceptions = 0;
                 db.Execute("UPDATE SMSService SET ProcessTime = @p0", DateTime.Now.AddHours(-1));
@@ -96,6 +97,8 @@ namespace OPUSSMS.Tests
                 Assert.Equal(2, db.Status(sms));
                 Assert.Equal(1, (int)db.Scalar("SELECT SMSMode FROM SMSService"));
                 Assert.IsType<DateTime>(db.Scalar("SELECT EndProcessTime FROM SMSService"));
+                Assert.Equal(1, (int)db.Scalar("SELECT PollingInterval FROM SMSService"));
+                Assert.Equal(1, (int)db.Scalar("SELECT count(*) FROM SMSService"));
             }
         }
 

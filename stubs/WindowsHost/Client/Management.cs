@@ -57,7 +57,7 @@ namespace System.Management
                 .Where(f => name == null || string.Equals(f[0], name, StringComparison.OrdinalIgnoreCase))
                 .Select(f => new ManagementObject(new Dictionary<string, object>
                 {
-                    { "Name", f[0] }, { "PathName", f[1] }, { "ProcessId", uint.Parse(f[2]) }, { "StartMode", f[3] }, { "State", f[4] }
+                    { "Name", f[0] }, { "PathName", f[1] }, { "ProcessId", uint.Parse(f[2]) }, { "StartMode", f[3] }
                 })).ToList());
         }
 
