@@ -110,7 +110,7 @@ namespace SMSServiceClient.Tests
             SmsServiceConfiguration settings = ScmStandIn.Settings(db.Config, old);
             settings.PollingInterval = 60;
             using (new ScmStandIn(settings))
-            using (var dialogs = new Dialogs())
+            using (new Dialogs())
             using (var main = new frmMain(true))
             using (var client = new frmSMSClient(RunningService(), main))
             {
@@ -150,6 +150,14 @@ namespace SMSServiceClient.Tests
                 // Command 128: the service's next pass comes at the new interval of one minute.
                 for (int i = 0; i < 900 && !(db.Scalar("SELECT EndProcessTime FROM SMSService") is DateTime); i++) System.Threading.Thread.Sleep(100);
                 Assert.InRange(DateTime.Now - ok, TimeSpan.FromSeconds(50), TimeSpan.FromSeconds(90));
+
+                WhenShown<SMSSetting>(options =>
+                {
+                    Field<RadioButton>(options, "optManual").Checked = true;
+                    Field<RallavikButton>(options, "cmdOK").PerformClick();
+                });
+                Click(client, "cmdOptions_Click");
+                Assert.Equal(1, SavedSettings().ManualMode);
             }
         }
 
