@@ -77,8 +77,8 @@ namespace RALLAVIK.SMSService
             return DateTime.Now;
         }
         /// <summary>
-        /// The first count covers every database. HasSmsToSend is only refreshed when that total is
-        /// above zero, and otherwise it keeps its previous value.
+        /// The first count covers every database. HasSmsToSend is refreshed from it, and cleared
+        /// when that total is zero.
         /// </summary>
         public bool UpdateManualModeInfo()
         {
@@ -86,6 +86,10 @@ namespace RALLAVIK.SMSService
             if (noOfSMSToSend > 0)
             {
                 WriteSMStoSendToConfigObject();
+            }
+            else
+            {
+                SettingsHandler.ConfigObject.HasSmsToSend = false;
             }
             List<RALLAVIK.SMSServiceClient.ConfigurationNs.DatabaseConfiguration> dblist = SettingsHandler.ConfigObject.DatabasList;
 
@@ -167,9 +171,9 @@ namespace RALLAVIK.SMSService
             OPUSSMSDataAccess smsData = new OPUSSMSDataAccess();
 
             GetExceptionInfo(ref pauseOnSat, ref pauseOnSun, ref pauseAtNight, ref pauseFromTime, ref pauseTomTime);
-            // The hour and minute strings are only filled when the pause start hour is not 0.
-            // Otherwise they stay empty.
-            if (pauseFromTime.Hour > 0)
+            // The hour and minute strings are filled when night pause is on. Otherwise they stay
+            // empty.
+            if (pauseAtNight)
             {
                 pauseFromHour = pauseFromTime.Hour.ToString("00");
                 pauseFromMinutes = pauseFromTime.Minute.ToString("00");
@@ -399,10 +403,12 @@ namespace RALLAVIK.SMSService
                 TimeSpan exceptionFromHourTimeSpan = new DateTime(1970, 1, 1, exceptionFromHourHour, exceptionFromHourMinute, 0, 0).TimeOfDay;
                 TimeSpan exceptionToHourTimeSpan = new DateTime(1970, 1, 1, exceptionToHourHour, exceptionToHourMinute, 0, 0).TimeOfDay;
                 TimeSpan now = GetLocalNow().TimeOfDay;
-                // The test is now >= from OR now <= to, which covers a window that wraps past
-                // midnight. With 22:00 to 07:00, 23:30 passes the first check and 06:00 passes the
-                // second. Both ends count as inside the window.
-                if (now == exceptionFromHourTimeSpan || now > exceptionFromHourTimeSpan || now < exceptionToHourTimeSpan || now == exceptionToHourTimeSpan)
+                // A window that wraps past midnight is now >= from OR now <= to: with 22:00 to
+                // 07:00, 23:30 passes the first check and 06:00 the second. A window within one
+                // day, such as 01:00 to 05:00, needs both. Both ends count as inside the window.
+                if (exceptionFromHourTimeSpan < exceptionToHourTimeSpan
+                    ? now >= exceptionFromHourTimeSpan && now <= exceptionToHourTimeSpan
+                    : now == exceptionFromHourTimeSpan || now > exceptionFromHourTimeSpan || now < exceptionToHourTimeSpan || now == exceptionToHourTimeSpan)
                 {
                     if (updateInfo)
                     {

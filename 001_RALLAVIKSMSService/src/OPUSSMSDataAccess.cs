@@ -91,8 +91,7 @@ namespace RALLAVIK.SMSService
                         catch (SqlException Ex)
                         {
                             // SqlException.Number -2 is the client-side timeout. Any other
-                            // SqlException leaves the loop without rethrowing, and the method
-                            // carries on.
+                            // SqlException is passed on to the caller.
                             if (Ex.Number == -2)
                             {
                                 _generalFunctions.WriteEventLog("Timeout in UpdateDeliveryStatus");
@@ -102,7 +101,7 @@ namespace RALLAVIK.SMSService
                                 }
                                 throw new SystemException("Maximum number of Timeouts has expired.\nProcessing SMS has terminated with fatal error");
                             }
-                            break;
+                            throw;
                         }
                     }
 
@@ -118,7 +117,7 @@ namespace RALLAVIK.SMSService
         {
             var dsUpdate = new DataSet();
 
-            var scnSelect = new SqlConnection();
+            using var scnSelect = new SqlConnection();
             scnSelect.ConnectionString = connString;
 
             // In place of Status, the checksum is fed the literal 64. The value is therefore what
@@ -155,7 +154,7 @@ namespace RALLAVIK.SMSService
                         }
                         throw new SystemException("Maximum number of Timeouts has expired.\nProcessing SMS has terminated with fatal error");
                     }
-                    break;
+                    throw;
                 }
             }
 
@@ -172,7 +171,7 @@ namespace RALLAVIK.SMSService
         {
             var dsUpdate = new DataSet();
 
-            var scnSelect = new SqlConnection();
+            using var scnSelect = new SqlConnection();
             scnSelect.ConnectionString = connString;
             
             // Here the literal 4 stands in for Status, and the newest reply time for that mobile
@@ -208,7 +207,7 @@ namespace RALLAVIK.SMSService
                         }
                         throw new SystemException("Maximum number of Timeouts has expired.\nProcessing SMS has terminated with fatal error");
                     }
-                    break;
+                    throw;
                 }
             }
 
@@ -258,7 +257,7 @@ namespace RALLAVIK.SMSService
 
             var dsSelect = new DataSet();
 
-            var scnSelect = new SqlConnection();
+            using var scnSelect = new SqlConnection();
             scnSelect.ConnectionString = connString;
 
             var strSqlSelect = "SELECT SettingValue FROM RegSetting WHERE Setting_ID = 25";
@@ -300,7 +299,7 @@ namespace RALLAVIK.SMSService
                     }
                     else
                     {
-                        break;
+                        throw;
                     }
                 }
             }
@@ -331,7 +330,7 @@ namespace RALLAVIK.SMSService
 
             var strSqlSelect = "";
 
-            var scnSelect = new SqlConnection();
+            using var scnSelect = new SqlConnection();
             scnSelect.ConnectionString = connString;
 
             if (isCheck)
@@ -417,7 +416,7 @@ namespace RALLAVIK.SMSService
                         }
                         throw new SystemException("Maximum number of Timeouts has expired.\nProcessing SMS has terminated with fatal error");
                     }
-                    break;
+                    throw;
                 }
             }
             scnSelect.Close();
@@ -448,7 +447,7 @@ namespace RALLAVIK.SMSService
 
             var strSqlSelect = "";
 
-            var scnSelect = new SqlConnection();
+            using var scnSelect = new SqlConnection();
             scnSelect.ConnectionString = connString;
 
             if (isCheck)
@@ -530,7 +529,7 @@ namespace RALLAVIK.SMSService
                         }
                         throw new SystemException("Maximum number of Timeouts has expired.\nProcessing SMS has terminated with fatal error");
                     }
-                    break;
+                    throw;
                 }
             }
             scnSelect.Close();
@@ -560,7 +559,7 @@ namespace RALLAVIK.SMSService
 
             var strSqlSelect = "";
 
-            var scnSelect = new SqlConnection();
+            using var scnSelect = new SqlConnection();
             scnSelect.ConnectionString = connString;
 
             if (isCheck)
@@ -644,7 +643,7 @@ namespace RALLAVIK.SMSService
                         }
                         throw new SystemException("Maximum number of Timeouts has expired.\nProcessing SMS has terminated with fatal error");
                     }
-                    break;
+                    throw;
                 }
             }
             scnSelect.Close();
@@ -657,7 +656,7 @@ namespace RALLAVIK.SMSService
         /// </summary>
         internal static DataSet UpdateInProcess(string connString, DataSet dsToUse)
         {
-            var scnUpdate = new SqlConnection();
+            using var scnUpdate = new SqlConnection();
             scnUpdate.ConnectionString = connString;
 
             var i = 0;
@@ -701,7 +700,7 @@ namespace RALLAVIK.SMSService
         /// </summary>
         internal static DataSet UpdateSMSToBase(string connString, DataSet dsToUse)
         {
-            var scnUpdate = new SqlConnection();
+            using var scnUpdate = new SqlConnection();
             scnUpdate.ConnectionString = connString;
             
             const string strSqlUpdate = "Update SMS Set " +
@@ -760,7 +759,7 @@ namespace RALLAVIK.SMSService
                     }
                     else
                     {
-                        break;
+                        throw;
                     }
                 }
             }
@@ -776,7 +775,7 @@ namespace RALLAVIK.SMSService
         /// </summary>
         internal static global::OPUSSMSService.dsSMSReply InsertSMSReplyToBase(string connectionString, global::OPUSSMSService.dsSMSReply dsToUse)
         {
-            var scnUpdate = new SqlConnection();
+            using var scnUpdate = new SqlConnection();
             scnUpdate.ConnectionString = connectionString;
             
             var strSqlUpdate = new StringBuilder();
@@ -883,7 +882,7 @@ namespace RALLAVIK.SMSService
                     }
                     else
                     {
-                        break;
+                        throw;
                     }
                 }
             }
@@ -898,7 +897,7 @@ namespace RALLAVIK.SMSService
         /// </summary>
         internal static void UpdateSMSReplyToBase(string connString, global::OPUSSMSService.dsSMSReply dsToUse)
         {
-            var scnUpdate = new SqlConnection();
+            using var scnUpdate = new SqlConnection();
             scnUpdate.ConnectionString = connString;
 
             const string strSqlUpdate = "Update SMSReply Set PID = @PID, Business_ID = @Business_ID, RALLAVIKChrypto = @RALLAVIKChrypto Where SMSReplyID = @SMSReplyID";
@@ -938,7 +937,7 @@ namespace RALLAVIK.SMSService
                     }
                     else
                     {
-                        break;
+                        throw;
                     }
                 }
             }
@@ -952,7 +951,7 @@ namespace RALLAVIK.SMSService
         /// </summary>
         internal static void UpdateSMSSettings(string connString, DataSet dsToUse)
         {
-            var scnUpdate = new SqlConnection();
+            using var scnUpdate = new SqlConnection();
             scnUpdate.ConnectionString = connString;
 
             const string strSqlUpdate = "Update SMSSettings "+
@@ -1000,7 +999,7 @@ namespace RALLAVIK.SMSService
                         }
                         throw new SystemException("Maximum number of Timeouts has expired.\nProcessing SMS has terminated with fatal error");
                     }
-                    break;
+                    throw;
                 }
             }
 
@@ -1013,7 +1012,7 @@ namespace RALLAVIK.SMSService
         /// </summary>
         internal static void UpdateSMSChrypto(string connString, DataSet dsToUse)
         {
-            var scnUpdate = new SqlConnection {ConnectionString = connString};
+            using var scnUpdate = new SqlConnection {ConnectionString = connString};
 
 
             const string strSqlUpdate = "Update SMS Set RALLAVIKChrypto = @RALLAVIKChrypto, Status = @Status,Received = @Received "+ 
@@ -1050,7 +1049,7 @@ namespace RALLAVIK.SMSService
                         }
                         throw new SystemException("Maximum number of Timeouts has expired.\nProcessing SMS has terminated with fatal error");
                     }
-                    break;
+                    throw;
                 }
             }
             scnUpdate.Close();
@@ -1058,7 +1057,7 @@ namespace RALLAVIK.SMSService
 
 
         /// <summary>
-        /// Returns rows affected, or 0 when a non-timeout SqlException ends the loop. The
+        /// Returns rows affected. A SqlException other than a timeout is passed on. The
         /// connection is always new here, so close is always set.
         /// </summary>
         internal int ExecuteSQL(string connString, string sqlString)
@@ -1067,7 +1066,7 @@ namespace RALLAVIK.SMSService
 
             var close = false;
             var sqlComm = new SqlCommand();
-            var sqlCon = new SqlConnection();
+            using var sqlCon = new SqlConnection();
             sqlCon.ConnectionString = connString;
             if (sqlCon.State == ConnectionState.Closed)
             {
@@ -1097,7 +1096,7 @@ namespace RALLAVIK.SMSService
                         }
                         throw new SystemException("Maximum number of Timeouts has expired.\nProcessing SMS has terminated with fatal error");
                     }
-                    break;
+                    throw;
                 }
             }
             if (close)
@@ -1117,7 +1116,7 @@ namespace RALLAVIK.SMSService
             var close = false;
             var sqlComm = new SqlCommand();
             SqlDataReader sqlDR = null;
-            var sqlCon = new SqlConnection();
+            using var sqlCon = new SqlConnection();
             sqlCon.ConnectionString = connString;
             if (sqlCon.State == ConnectionState.Closed)
             {
@@ -1146,7 +1145,7 @@ namespace RALLAVIK.SMSService
                         }
                         throw new SystemException("Maximum number of Timeouts has expired.\nProcessing SMS has terminated with fatal error");
                     }
-                    break;
+                    throw;
                 }
             }
             // The reader must be closed before the connection, and both are closed only after the

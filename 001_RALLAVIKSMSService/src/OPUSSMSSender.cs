@@ -622,7 +622,7 @@ namespace RALLAVIK.SMSService
                 if (smsSupplierId == 1)
                 {
                     byte[] cpData = DBFunctions.RallavikConvertDBNull.NullToByteArray(drSmsSettings["SenderID"]);
-                    string CryptedString = Encoding.Default.GetString(cpData);
+                    string CryptedString = RALLAVIK.Crypto.Blowfish.CipherEncoding.GetString(cpData);
 
                     string DecryptedString = RALLAVIK.Crypto.Blowfish.Decrypt("<settings-encryption-key>", CryptedString);
                     drSmsSettings["DecryptedData"] = DecryptedString;
@@ -630,7 +630,7 @@ namespace RALLAVIK.SMSService
                 else if (smsSupplierId == 2)
                 {
                     byte[] cpData = DBFunctions.RallavikConvertDBNull.NullToByteArray(drSmsSettings["LinkMobilityPassword"]);
-                    string CryptedString = Encoding.Default.GetString(cpData);
+                    string CryptedString = RALLAVIK.Crypto.Blowfish.CipherEncoding.GetString(cpData);
 
                     string DecryptedString = RALLAVIK.Crypto.Blowfish.Decrypt("<settings-encryption-key>", CryptedString);
                     drSmsSettings["DecryptedData"] = DecryptedString;
@@ -853,7 +853,7 @@ namespace RALLAVIK.SMSService
                 string strSmsEncrypted = RALLAVIK.Crypto.Blowfish.Encrypt("<checksum-encryption-key>", strSms);
 
                 Byte[] byteSms;
-                byteSms = System.Text.Encoding.Default.GetBytes(strSmsEncrypted);
+                byteSms = RALLAVIK.Crypto.Blowfish.CipherEncoding.GetBytes(strSmsEncrypted);
                 drSms["RALLAVIKChrypto"] = byteSms;
 
                 if (status >= 0 || status == -99)
@@ -1076,6 +1076,9 @@ namespace RALLAVIK.SMSService
                 drSms["SMS_SupplierId"] = (short)(int)smsSettings.SmsSupplierId;
                 drSms["MessageLabel"] = GeneralFunctions.Truncate(ex.Message, 50);
                 drSms["Status"] = 32;  //Error
+                // The results of the rows sent before this one, and this row's error, are saved
+                // before the error ends the pass for this database.
+                OPUSSMSDataAccess.UpdateSMSToBase(strConn, dataset);
                 if (dataset.Tables.Contains("SMSSettings"))
                 {
                     UppdateProcessInfo(strConn, dataset, GeneralFunctions.Truncate(ex.Message, 50));
@@ -1386,7 +1389,7 @@ namespace RALLAVIK.SMSService
                         String strSmsRewplyEncrypted = RALLAVIK.Crypto.Blowfish.Encrypt("<checksum-encryption-key>", strSmsRewply);
 
                         Byte[] byteSmsRewply;
-                        byteSmsRewply = System.Text.Encoding.Default.GetBytes(strSmsRewplyEncrypted);
+                        byteSmsRewply = RALLAVIK.Crypto.Blowfish.CipherEncoding.GetBytes(strSmsRewplyEncrypted);
                         drSmsRewply["RALLAVIKChrypto"] = byteSmsRewply;
                     }
                     else //Since we were unable to match this answer with an SMS we do not need to try again. So set the SMSReplyID = -1/-2/-3 and removethe corresponding answers..

@@ -18,6 +18,8 @@ namespace RALLAVIK.SMSService
         private System.ComponentModel.Container components = null;
 
         private GeneralFunctions _generalFunctions = new GeneralFunctions();
+        // Whether the timer is to poll: set by start and continue, cleared by pause and stop.
+        private volatile bool _polling;
 
         public GeneralFunctions General { get { return _generalFunctions; } }
         
@@ -108,6 +110,7 @@ namespace RALLAVIK.SMSService
             try
             {
                 base.OnPause();
+                _polling = false;
                 timer1.Stop();
             }
             catch (Exception ex)
@@ -122,6 +125,7 @@ namespace RALLAVIK.SMSService
             try
             {
                 base.OnContinue();
+                _polling = true;
                 timer1.Start();
             }
             catch (Exception ex)
@@ -154,6 +158,7 @@ namespace RALLAVIK.SMSService
                     }
                 }
                 catch (Exception) { }
+                _polling = true;
                 timer1.Start();
                 // Replaces the 10 second designer interval with the configured one.
                 timer1.Interval = GetPoolingInterval();
@@ -189,6 +194,7 @@ namespace RALLAVIK.SMSService
             try
             {
                 base.OnStop();
+                _polling = false;
                 if(SettingsHost != null)
                     SettingsHost.Close();
                 SettingsHost = null;
@@ -228,15 +234,15 @@ namespace RALLAVIK.SMSService
             try
             {
                 // The timer is disabled while sending so a slow run never overlaps the next tick,
-                // and re-enabled in both paths.
+                // and re-enabled in both paths unless the service was paused or stopped meanwhile.
                 timer1.Enabled = false;
                 timer1.Interval = GetPoolingInterval();
                 OPUSSMSSender.ProcessSMS();
-                timer1.Enabled = true;
+                timer1.Enabled = _polling;
             }
             catch (Exception ex)
             {
-                timer1.Enabled = true;
+                timer1.Enabled = _polling;
                 HandleError(ex);
             }
 
@@ -264,9 +270,11 @@ namespace RALLAVIK.SMSService
                 } else {
                     error = ex.Message;
                 }
-                EventLog el = new EventLog();
-                el.Source = "OPUSSMSService";
-                el.WriteEntry(error, EventLogEntryType.Error);
+                using (EventLog el = new EventLog())
+                {
+                    el.Source = "OPUSSMSService";
+                    el.WriteEntry(error, EventLogEntryType.Error);
+                }
             }
             catch
             {

@@ -1,8 +1,10 @@
 using System;
 using System.Data;
+using System.Data.SqlClient;
 using System.Linq;
 using OPUSSMSService;
 using RALLAVIK.SMSService;
+using RALLAVIK.SMSServiceClient.ConfigurationNs;
 using Xunit;
 
 namespace OPUSSMS.Tests
@@ -142,9 +144,27 @@ namespace OPUSSMS.Tests
 
             var access = new OPUSSMSDataAccess();
             Assert.Equal(2, access.ExecuteSQL(db.ConnectionString, "Update SMS set InfoText = 'x'"));
-            Assert.Equal(0, access.ExecuteSQL(db.ConnectionString, "Update Missing set InfoText = 'x'"));
             Assert.Equal("x", access.GetSingelData(db.ConnectionString, "SELECT InfoText FROM SMS"));
             Assert.Equal(0, access.GetSingelData(db.ConnectionString, "SELECT InfoText FROM SMS WHERE SMSID = 0"));
+        }
+
+        [Fact]
+        public void SqlErrorsOtherThanTimeoutsReachTheCaller()
+        {
+            var db = new TestDatabase();
+            db.AddSms(1, "4790000001");
+            DataSet ds = OPUSSMSDataAccess.GetSMSFromDataBase(db.ConnectionString);
+            ds.Tables["SMS"].Rows[0]["Status"] = 2;
+            string name = "Empty" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            db.Execute("CREATE DATABASE [" + name + "]");
+            string empty = OPUSSMSDataAccess.GetConnectionString(new DatabaseConfiguration { Server = db.Config.Server, Database = name, Username = "sa", Password = "x" });
+            var access = new OPUSSMSDataAccess();
+
+            Assert.Throws<SqlException>(() => OPUSSMSDataAccess.GetSMSFromDataBase(empty));
+            Assert.Throws<SqlException>(() => OPUSSMSDataAccess.UpdateSMSToBase(empty, ds));
+            Assert.Throws<SqlException>(() => access.UpdateDeliveryStatus(555, 1, 4, empty));
+            Assert.Throws<SqlException>(() => access.GetSingelData(empty, "SELECT count(*) FROM SMS"));
+            Assert.Throws<SqlException>(() => access.ExecuteSQL(db.ConnectionString, "Update Missing set InfoText = 'x'"));
         }
     }
 }

@@ -84,6 +84,10 @@ namespace OPUSSMS.Tests
             Assert.True(ClockAt(23, DayOfWeek.Monday).TimeExceptionNow(false));
             Assert.True(ClockAt(3, DayOfWeek.Monday).TimeExceptionNow(false));
             Assert.False(ClockAt(12, DayOfWeek.Monday).TimeExceptionNow(false));
+            SettingsHandler.ConfigObject.FromExceptionHour = "01:00";
+            SettingsHandler.ConfigObject.ToExceptionHour = "05:00";
+            Assert.True(ClockAt(3, DayOfWeek.Monday).TimeExceptionNow(false));
+            Assert.False(ClockAt(12, DayOfWeek.Monday).TimeExceptionNow(false));
 
             SettingsHandler.ConfigObject.SendExceptions = 2 | 4;
             Assert.False(ClockAt(12, DayOfWeek.Friday).DayExceptionNow(false));
@@ -124,7 +128,7 @@ namespace OPUSSMS.Tests
         }
 
         [Fact]
-        public void WaitingSmsAreCountedOverAllDatabasesAndRaiseHasSmsToSendOnly()
+        public void WaitingSmsAreCountedOverAllDatabasesAndSetHasSmsToSend()
         {
             var first = new TestDatabase();
             var second = new TestDatabase();
@@ -133,7 +137,7 @@ namespace OPUSSMS.Tests
 
             SettingsHandler.ConfigObject.HasSmsToSend = true;
             general.UpdateManualModeInfo();
-            Assert.True(SettingsHandler.ConfigObject.HasSmsToSend);
+            Assert.False(SettingsHandler.ConfigObject.HasSmsToSend);
 
             first.AddSms(1, "4791000050");
             first.AddSms(1, "4791000051", 32);

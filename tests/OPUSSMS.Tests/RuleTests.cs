@@ -79,5 +79,12 @@ namespace OPUSSMS.Tests
                 Assert.NotEqual(cipher, Blowfish.Encrypt("<checksum-encryption-key>", text));
             }
         }
+
+        [Fact]
+        public void WordsAddModulo2To32()
+        {
+            long a = -1, b = 1;
+            Assert.Equal(0, UnsignedWord.uw_WordAdd(ref a, ref b));
+        }
     }
 }

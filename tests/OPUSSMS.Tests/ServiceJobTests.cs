@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Net;
 using System.Threading;
 using System.Windows.Forms;
 using RALLAVIK.SMSServiceClient.ConfigurationNs;
@@ -82,13 +83,13 @@ namespace OPUSSMS.Tests
 
                 SettingsHandler.ConfigObject.ManualMode = 0;
                 SettingsHandler.ConfigObject.SendExceptions = 1;
-                SettingsHandler.ConfigObject.FromExceptionHour = "01:00";
-                SettingsHandler.ConfigObject.ToExceptionHour = "23:59";
+                SettingsHandler.ConfigObject.FromExceptionHour = DateTime.Now.AddHours(-1).ToString("HH:mm");
+                SettingsHandler.ConfigObject.ToExceptionHour = DateTime.Now.AddHours(1).ToString("HH:mm");
                 db.Execute("UPDATE SMSService SET ProcessTime = @p0", DateTime.Now.AddHours(-1));
                 service.Tick();
                 Assert.Equal(1, db.Status(sms));
                 Assert.Equal(2, (int)db.Scalar("SELECT SMSMode FROM SMSService"));
-                Assert.Equal("01:00", db.Scalar("SELECT PauseFromTime FROM SMSService"));
+                Assert.Equal(SettingsHandler.ConfigObject.FromExceptionHour, db.Scalar("SELECT PauseFromTime FROM SMSService"));
                 Assert.Equal(true, db.Scalar("SELECT PauseAtNight FROM SMSService"));
 
                 SettingsHandler.ConfigObject.SendExceptions = 0;
@@ -100,6 +101,31 @@ namespace OPUSSMS.Tests
                 Assert.Equal(1, (int)db.Scalar("SELECT PollingInterval FROM SMSService"));
                 Assert.Equal(1, (int)db.Scalar("SELECT count(*) FROM SMSService"));
             }
+        }
+
+        [Fact]
+        public void SecretsAreReadAlikeUnderAUtf8DefaultCodePage()
+        {
+            TestGateways.Start();
+            var db = new TestDatabase();
+            db.AddSettings(2, 2, TestGateways.LinkMobilityPassword);
+            int sms = db.AddSms(2, "4791000017");
+            string lang = Environment.GetEnvironmentVariable("LANG");
+            Environment.SetEnvironmentVariable("LANG", "C.UTF-8");
+            try
+            {
+                using (var service = new ServiceProcess(Settings(db), "-console"))
+                {
+                    Assert.True(service.WaitFor("Service started."), service.Output);
+                    for (int i = 0; i < 150 && !(db.Scalar("SELECT EndProcessTime FROM SMSService") is DateTime); i++) Thread.Sleep(1000);
+                    Assert.True(service.CtrlC(), service.Output);
+                }
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("LANG", lang);
+            }
+            Assert.Equal(2, db.Status(sms));
         }
 
         [Fact]
@@ -124,6 +150,56 @@ namespace OPUSSMS.Tests
                 Assert.Equal((short)4, db.Scalar("SELECT DeliveryStatus FROM SMS WHERE SMSID = @p0", sms));
                 Assert.Equal(2, (int)db.Scalar("SELECT Business_ID FROM SMSReply WHERE ReplyText = 'Ja'"));
             }
+        }
+
+        /// <summary>
+        /// A 21st gateway at the NHN address that sends for the remote id "good" and answers any
+        /// other with neither the result nor the error headers.
+        /// </summary>
+        private static HttpListener NhnGateway()
+        {
+            var listener = new HttpListener();
+            listener.Prefixes.Add("http://127.0.0.1:18029/gateway/");
+            listener.Start();
+            new Thread(() =>
+            {
+                while (true)
+                {
+                    HttpListenerContext context;
+                    try { context = listener.GetContext(); }
+                    catch (Exception) { return; }
+                    if (context.Request.QueryString["remoteId"] == "good")
+                    {
+                        context.Response.AddHeader("timestamp", "1700000000000");
+                        context.Response.AddHeader("messagetext", "The message has been sent");
+                        context.Response.AddHeader("messagelabel", "MessageSent");
+                        context.Response.AddHeader("validmsisdn", context.Request.QueryString["msisdn"]);
+                    }
+                    context.Response.Close();
+                }
+            }) { IsBackground = true }.Start();
+            return listener;
+        }
+
+        [Fact]
+        public void ASendThatBreaksOffThePassKeepsTheResultsBeforeIt()
+        {
+            var db = new TestDatabase();
+            db.AddSettings(1, 1, "good");
+            db.AddSettings(2, 1, "broken");
+            int sent = db.AddSms(1, "4791000015");
+            int broken = db.AddSms(2, "4791000016");
+            SmsServiceConfiguration settings = Settings(db);
+            settings.NhnMode = 1;
+            using (NhnGateway())
+            using (var service = new HostedService(settings))
+            {
+                service.Command(130);
+            }
+
+            Assert.Equal(2, db.Status(sent));
+            Assert.Equal("MessageSent", db.Scalar("SELECT MessageLabel FROM SMS WHERE SMSID = @p0", sent));
+            Assert.Equal(32, db.Status(broken));
         }
 
         [Fact]

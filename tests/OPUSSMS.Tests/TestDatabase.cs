@@ -74,7 +74,7 @@ namespace OPUSSMS.Tests
         /// <summary>Adds a business's SMSSettings row, its secret as the cipher the service decrypts.</summary>
         public void AddSettings(int businessId, short supplier, string secret, bool active = true)
         {
-            byte[] cipher = System.Text.Encoding.Default.GetBytes(RALLAVIK.Crypto.Blowfish.Encrypt("<settings-encryption-key>", secret));
+            byte[] cipher = RALLAVIK.Crypto.Blowfish.CipherEncoding.GetBytes(RALLAVIK.Crypto.Blowfish.Encrypt("<settings-encryption-key>", secret));
             Execute("INSERT INTO SMSSettings (Business_ID, SMS_SupplierId, SenderID, LinkMobilityUserName, LinkMobilityServiceId, LinkMobilityPassword, Active) " +
                 "VALUES (@p0, @p1, @p2, @p3, @p4, @p5, @p6)", businessId, supplier, supplier == 1 ? cipher : null,
                 supplier == 2 ? TestGateways.LinkMobilityUser : null, supplier == 2 ? (object)TestGateways.LinkMobilityServiceId : null,

@@ -1,6 +1,7 @@
 using System;
 using System.Configuration;
 using System.Data.SqlClient;
+using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -36,7 +37,10 @@ namespace SMSServiceClient.Tests
         [Fact]
         public void ManagerButtonsAndTrayMenuStartPauseContinueAndStopTheService()
         {
-            using (new ScmStandIn(ScmStandIn.Settings()))
+            // The service manager names the client's folder in other letter case.
+            string folder = Path.Combine(Path.GetDirectoryName(ScmStandIn.Folder), Path.GetFileName(ScmStandIn.Folder).ToUpperInvariant());
+            if (!Directory.Exists(folder)) Process.Start("ln", "-s \"" + ScmStandIn.Folder + "\" \"" + folder + "\"").WaitForExit();
+            using (new ScmStandIn(ScmStandIn.Settings(), folder: folder))
             using (new Dialogs())
             using (var main = new frmMain(true))
             {
@@ -69,6 +73,15 @@ namespace SMSServiceClient.Tests
                     Assert.False(Field<RallavikButton>(client, "cmdStop").Enabled);
                     Assert.False(Field<RallavikButton>(client, "cmdProcess").Enabled);
                 }
+
+                // Closing the tray form only minimizes it; Exit's Application.Exit closes it.
+                MethodInfo closing = typeof(frmMain).GetMethod("Form1_Closing", BindingFlags.NonPublic | BindingFlags.Instance);
+                var userClose = new FormClosingEventArgs(CloseReason.UserClosing, false);
+                var exit = new FormClosingEventArgs(CloseReason.ApplicationExitCall, false);
+                closing.Invoke(main, new object[] { main, userClose });
+                closing.Invoke(main, new object[] { main, exit });
+                Assert.True(userClose.Cancel);
+                Assert.False(exit.Cancel);
             }
         }
 

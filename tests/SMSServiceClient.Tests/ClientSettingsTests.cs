@@ -120,13 +120,19 @@ namespace SMSServiceClient.Tests
                     Click(options, "dgvDatabases_CellClick", new DataGridViewCellEventArgs(0, 1));
                     Click(options, "cmdDelete_Click");
                     Click(options, "cmdAdd_Click");
-                    Field<ComboBox>(options, "cboServer").Text = ClientDatabase.Server;
+                    ComboBox server = Field<ComboBox>(options, "cboServer");
+                    server.Items.Add(ClientDatabase.Server);
+                    server.SelectedIndex = server.Items.Count - 1;
+                    Assert.Contains(db.Config.Database, Field<ComboBox>(options, "cboDatabase").Items.Cast<string>());
                     Field<ComboBox>(options, "cboDatabase").Text = "New";
                     Click(options, "cmdSave_Click");
+                    // Save's clearing of the server box leaves no server selected (on .NET; Mono
+                    // keeps the selection, so it is cleared here).
+                    server.SelectedIndex = -1;
                     Field<NumericUpDown>(options, "numPollingInterval").Value = 1;
                     Field<CheckBox>(options, "chkExceptionSaturday").Checked = true;
                     Field<CheckBox>(options, "chkNHN").Checked = true;
-                    Field<NumericUpDown>(options, "numTimeZoneOffset").Value = 2;
+                    Field<NumericUpDown>(options, "numTimeZoneOffset").Value = -2;
                     Field<RallavikButton>(options, "cmdOK").PerformClick();
                 });
                 DateTime ok = DateTime.Now;
@@ -137,7 +143,7 @@ namespace SMSServiceClient.Tests
                 Assert.Equal(1, saved.PollingInterval);
                 Assert.Equal(2, saved.SendExceptions & 2);
                 Assert.Equal(1, saved.NhnMode);
-                Assert.Equal(2, saved.TimeZoneOffset);
+                Assert.Equal(-2, saved.TimeZoneOffset);
 
                 WhenShown<SMSSetting>(options =>
                 {

@@ -22,14 +22,15 @@ namespace SMSServiceClient.Tests
         private readonly Process _host;
         private readonly string _startModeFile = Path.GetTempFileName();
 
-        public ScmStandIn(SmsServiceConfiguration settings, string startMode = "Manual")
+        /// <param name="folder">the folder of the service as the service manager names it</param>
+        public ScmStandIn(SmsServiceConfiguration settings, string startMode = "Manual", string folder = null)
         {
             Environment.SetEnvironmentVariable("SCM_STANDIN_PORT", Port.ToString());
             File.WriteAllText(SettingsFile, settings.ObjectAsXml());
             File.WriteAllText(_startModeFile, startMode);
             string scmHost = Path.GetFullPath(Path.Combine(Folder, "..", "..", "..", "..", "stubs", "WindowsHost", "ScmHost", "bin", "Debug", "ScmHost.exe"));
             _host = Process.Start(new ProcessStartInfo("mono", string.Format("\"{0}\" --port {1} --service \"{2}\" --startmode-file \"{3}\"",
-                scmHost, Port, Path.Combine(Folder, "OPUSSMSService.exe"), _startModeFile)) { UseShellExecute = false });
+                scmHost, Port, Path.Combine(folder ?? Folder, "OPUSSMSService.exe"), _startModeFile)) { UseShellExecute = false });
             for (int i = 0; i < 100; i++)
             {
                 try { using (new TcpClient("127.0.0.1", Port)) return; }

@@ -18,6 +18,12 @@ namespace RALLAVIK.Crypto
 		private static long[] P = new long[ROUNDS + 2];
 		private static long[,] S = new long[4, 256];
 
+		/// <summary>
+		/// Turns text and cipher text into bytes and back, whatever the machine's default code
+		/// page: Windows-1252 is single-byte, so every byte value round-trips.
+		/// </summary>
+		internal static readonly System.Text.Encoding CipherEncoding = System.Text.Encoding.GetEncoding (1252);
+
 		#endregion
 
 		#region Methods

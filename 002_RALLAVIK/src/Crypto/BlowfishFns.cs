@@ -39,9 +39,9 @@ namespace RALLAVIK.Crypto
 			for (long numberInp = 1; numberInp <= j; numberInp ++)
 			{
 				iHold = intHandle.Substring ((int) lz, 8);
-				btBytes = System.Text.Encoding.Default.GetBytes (iHold);
+				btBytes = Blowfish.CipherEncoding.GetBytes (iHold);
 				Blowfish.blf_EncryptBytes (ref btBytes);
-				iHold = System.Text.Encoding.Default.GetString (btBytes);
+				iHold = Blowfish.CipherEncoding.GetString (btBytes);
 				cipherText = cipherText + (iHold + new string (' ', 8)).Substring (0, 8);
 				lz = lz + 8;
 			}
@@ -66,14 +66,18 @@ namespace RALLAVIK.Crypto
 			for (long lz = 1; lz <= i; lz++)
 			{
 				iHold = strValue.Substring ((int) m, 8);
-				btBytes = System.Text.Encoding.Default.GetBytes (iHold);
+				btBytes = Blowfish.CipherEncoding.GetBytes (iHold);
 				Blowfish.blf_DecryptBytes (ref btBytes);
-				iHold = System.Text.Encoding.Default.GetString (btBytes);
+				iHold = Blowfish.CipherEncoding.GetString (btBytes);
 				plainText = plainText + (iHold + new string (' ' , 8)).Substring (0,8);
 				m = m + 8;
 			}
 			// Pad plaintext to match length of ciphertext.
 			plainText = (plainText + new string (' ', nLen)).Substring (0,nLen);
+			if (nLen == 0)
+			{
+				return "";
+			}
 			j = plainText.Substring (plainText.Length - 1, 1).ToCharArray ()[0];
 			if (j > 8)
 			{

@@ -37,7 +37,7 @@ namespace RALLAVIK.Crypto
 
 		internal static byte[] cv_BytesFromstring (string strInput)
 		{
-			return System.Text.Encoding.Default.GetBytes (strInput);
+			return Blowfish.CipherEncoding.GetBytes (strInput);
 		}
 
 		internal static int[] cv_WordsFromHex (string sHex)

@@ -71,7 +71,7 @@ namespace RALLAVIK.Crypto
 		internal static long uw_WordAdd (ref long wordA, ref long wordB)
 		{
 			double dblTemp = longToUnsigned (wordA) + longToUnsigned (wordB);
-			if (dblTemp > OFFSET_4)
+			if (dblTemp >= OFFSET_4)
 				dblTemp = dblTemp - OFFSET_4;
 			return UnsignedTolong (dblTemp);
 		}

@@ -149,6 +149,7 @@ namespace RALLAVIK.SMSService
                     ar.Add(db.Name);
                 }
             }
+            srv.ConnectionContext.Disconnect();
 
             return ar;
         }
@@ -159,7 +160,7 @@ namespace RALLAVIK.SMSService
 
             try
             {
-                SqlConnection sqlconn = new SqlConnection(new SqlConnectionStringBuilder(connectionString).ToString());
+                using SqlConnection sqlconn = new SqlConnection(new SqlConnectionStringBuilder(connectionString).ToString());
                 sqlconn.Open();
                 foreach (DataRow r in sqlconn.GetSchema("Databases").Rows)
                 {
@@ -190,9 +191,13 @@ namespace RALLAVIK.SMSService
             // Get number of messages to be sent 
             if (GetNumSMStoSend(out failed) > 0)
             {
-                // HasSmsToSend is refreshed only when some messages are pending. When the total is
-                // 0 the flag keeps its previous value.
+                // HasSmsToSend is refreshed when some messages are pending, and cleared when the
+                // total is 0.
                 WriteSMStoSendToConfigObject();
+            }
+            else
+            {
+                ClientSettingsHandler.ConfigObject.HasSmsToSend = false;
             }
             
             // Go through this list of databases
@@ -271,10 +276,9 @@ namespace RALLAVIK.SMSService
             GetExceptionInfo(ref pauseOnSaturday, ref pauseOnSunday, ref pauseAtNight, ref pauseFromTime, ref pauseTomTime);
 
             OPUSSMSDataAccess data = new OPUSSMSDataAccess();
-            // The pause times are formatted only when the start hour is above 0, so a window
-            // starting at 00:xx leaves these strings empty. They are only written out when
-            // pauseAtNight is set.
-            if (pauseFromTime.Hour > 0)
+            // The pause times are formatted when night pause is on, the only case in which they
+            // are written out.
+            if (pauseAtNight)
             {
                 //these values will set to 0 in sql if pauseFromTime is not set.
                 frommHour = pauseFromTime.Hour.ToString("00");
@@ -517,10 +521,12 @@ namespace RALLAVIK.SMSService
                 TimeSpan toExceptionTime = toTime.TimeOfDay;
 
                 TimeSpan timeNow = DateTime.Now.TimeOfDay;
-                // These ORed tests are true whenever now >= from or now <= to. That matches a
-                // window that wraps past midnight, such as 22:00 to 06:00. If from is earlier than
-                // to, nearly every time of day matches.
-                if ((timeNow == fromExceptionTime) || (timeNow > fromExceptionTime) ||
+                // The ORed tests, now >= from or now <= to, match a window that wraps past
+                // midnight, such as 22:00 to 06:00. A window within one day, such as 01:00 to
+                // 05:00, needs both.
+                if (fromExceptionTime < toExceptionTime
+                    ? (timeNow >= fromExceptionTime) && (timeNow <= toExceptionTime)
+                    : (timeNow == fromExceptionTime) || (timeNow > fromExceptionTime) ||
                      (timeNow < toExceptionTime) || (timeNow == toExceptionTime))
                 {
                     if (updateInfo)

@@ -41,7 +41,7 @@ namespace RALLAVIK.SMSService
 		{
 			DataSet dsGetBaseData = new DataSet();
 
-			SqlConnection SqlConn = new SqlConnection();
+			using SqlConnection SqlConn = new SqlConnection();
 			SqlConn.ConnectionString = connString;
 
 			SqlDataAdapter SqlAdap = new SqlDataAdapter(@"Select * from SMS WHERE Receiver = @Receiver AND ExternalID = @ExternalID", SqlConn);
@@ -67,8 +67,7 @@ namespace RALLAVIK.SMSService
 				catch (SqlException ex)
 				{
 					// SqlException number -2 is the client-side command timeout, and only that
-					// case is retried. Any other SQL error ends the loop, and the method carries
-					// on with whatever Fill had loaded, which may be nothing.
+					// case is retried. Any other SQL error is passed on to the caller.
 					if (ex.Number == -2)
 					{
 						//Timeout
@@ -79,7 +78,7 @@ namespace RALLAVIK.SMSService
 							throw new SystemException("Maximum number of Timeouts has expired.\nProcessing SMS has terminated with fatal error");
 					}
 					else
-						break;
+						throw;
 				}
 			}
 			SqlConn.Close();
@@ -94,7 +93,7 @@ namespace RALLAVIK.SMSService
 		{
 			DataSet dsGetBaseData = new DataSet();
 
-			SqlConnection SqlConn = new SqlConnection();
+			using SqlConnection SqlConn = new SqlConnection();
 			SqlConn.ConnectionString = connString;
 
 			// CHECKSUM puts the literal 64 in the Status position, so the value equals what
@@ -127,7 +126,7 @@ namespace RALLAVIK.SMSService
 							throw new SystemException("Maximum number of Timeouts has expired.\nProcessing SMS has terminated with fatal error");
 					}
 					else
-						break;
+						throw;
 				}
 			}
 			SqlConn.Close();
@@ -139,7 +138,7 @@ namespace RALLAVIK.SMSService
 		{
 			DataSet dsGetBaseData = new DataSet();
 
-			SqlConnection SqlConn = new SqlConnection();
+			using SqlConnection SqlConn = new SqlConnection();
 			SqlConn.ConnectionString = connString;
 
 			// The literal 4 stands in the Status position, and the latest reply time for the
@@ -174,7 +173,7 @@ namespace RALLAVIK.SMSService
 							throw new SystemException("Maximum number of Timeouts has expired.\nProcessing SMS has terminated with fatal error");
 					}
 					else
-						break;
+						throw;
 				}
 			}
 			SqlConn.Close();
@@ -196,7 +195,7 @@ namespace RALLAVIK.SMSService
 
 			DataSet dsGetBaseData = new DataSet();
 
-			SqlConnection SqlConn = new SqlConnection();
+			using SqlConnection SqlConn = new SqlConnection();
 			SqlConn.ConnectionString = connString;
 
 			// Two SELECTs run in one batch, so Fill returns two result sets. The mappings below
@@ -242,7 +241,7 @@ namespace RALLAVIK.SMSService
 							throw new SystemException("Maximum number of Timeouts has expired.\nProcessing SMS has terminated with fatal error");
 					}
 					else
-						break;
+						throw;
 				}
 			}
 			SqlConn.Close();
@@ -266,7 +265,7 @@ namespace RALLAVIK.SMSService
 
 			DataSet dsGetBaseData = new DataSet();
 
-			SqlConnection SqlConn = new SqlConnection();
+			using SqlConnection SqlConn = new SqlConnection();
 			SqlConn.ConnectionString = connString;
 
 			// Rows that are due now, or scheduled earlier on the given day, are both returned. A
@@ -300,7 +299,7 @@ namespace RALLAVIK.SMSService
 							throw new SystemException("Maximum number of Timeouts has expired.\nProcessing SMS has terminated with fatal error");
 					}
 					else
-						break;
+						throw;
 				}
 			}
 			SqlConn.Close();
@@ -322,7 +321,7 @@ namespace RALLAVIK.SMSService
 
 			DataSet dsGetBaseData = new DataSet();
 
-			SqlConnection SqlConn = new SqlConnection();
+			using SqlConnection SqlConn = new SqlConnection();
 			SqlConn.ConnectionString = connString;
 
 			SqlDataAdapter SqlAdap = new SqlDataAdapter(@"Select *, '' as EnChrypted from SMSSettings where UseSMS <> 0 " +
@@ -355,7 +354,7 @@ namespace RALLAVIK.SMSService
 							throw new SystemException("Maximum number of Timeouts has expired.\nProcessing SMS has terminated with fatal error");
 					}
 					else
-						break;
+						throw;
 				}
 			}
 			SqlConn.Close();
@@ -370,7 +369,7 @@ namespace RALLAVIK.SMSService
 		{
 
 			String strCommand;
-			SqlConnection SqlConn = new SqlConnection();
+			using SqlConnection SqlConn = new SqlConnection();
 			SqlConn.ConnectionString = connString;
 
 			// After the update, the same batch selects the row's new CHECKSUM. FirstReturnedRecord
@@ -416,7 +415,7 @@ namespace RALLAVIK.SMSService
 							throw new SystemException("Maximum number of Timeouts has expired.\nProcessing SMS has terminated with fatal error");
 					}
 					else
-						break;
+						throw;
 				}
 			}
 			SqlConn.Close();
@@ -429,7 +428,7 @@ namespace RALLAVIK.SMSService
 
 			String strCommand;
 
-			SqlConnection SqlConn = new SqlConnection();
+			using SqlConnection SqlConn = new SqlConnection();
 			SqlConn.ConnectionString = connString;
 
 			// A reply whose ExternalID already exists is skipped. Then no record comes back, and
@@ -473,7 +472,7 @@ namespace RALLAVIK.SMSService
 							throw new SystemException("Maximum number of Timeouts has expired.\nProcessing SMS has terminated with fatal error");
 					}
 					else
-						break;
+						throw;
 				}
 			}
 			SqlConn.Close();
@@ -486,7 +485,7 @@ namespace RALLAVIK.SMSService
 
 			String strCommand;
 
-			SqlConnection SqlConn = new SqlConnection();
+			using SqlConnection SqlConn = new SqlConnection();
 			SqlConn.ConnectionString = connString;
 
 			// This updates only the link fields and the RALLAVIKChrypto blob. UpdateRowSource.None
@@ -523,7 +522,7 @@ namespace RALLAVIK.SMSService
 							throw new SystemException("Maximum number of Timeouts has expired.\nProcessing SMS has terminated with fatal error");
 					}
 					else
-						break;
+						throw;
 				}
 			}
 			SqlConn.Close();
@@ -535,7 +534,7 @@ namespace RALLAVIK.SMSService
 		/// </summary>
 		internal static void UpdateSMSSettings(string connString, DataSet dsToUse)
 		{
-			SqlConnection SqlConn = new SqlConnection();
+			using SqlConnection SqlConn = new SqlConnection();
 			SqlConn.ConnectionString = connString;
 
 			String strCommand = "Update SMSSettings Set ProcessTime = @ProcessTime,NoOfSentSMS = @NoOfSentSMS, FromDate = @FromDate,ProcessResult = @ProcessResult,Blocked = @Blocked,GWprocessTime = @GWProcessTime,GWFailTime = @GWFailTime where SMSSettingsID = @SMSSettingsID";
@@ -574,7 +573,7 @@ namespace RALLAVIK.SMSService
 							throw new SystemException("Maximum number of Timeouts has expired.\nProcessing SMS has terminated with fatal error");
 					}
 					else
-						break;
+						throw;
 				}
 			}
 			SqlConn.Close();
@@ -588,7 +587,7 @@ namespace RALLAVIK.SMSService
 		{
 			String strCommand;
 
-			SqlConnection SqlConn = new SqlConnection();
+			using SqlConnection SqlConn = new SqlConnection();
 			SqlConn.ConnectionString = connString;
 
 			strCommand = "Update SMS Set RALLAVIKChrypto = @RALLAVIKChrypto, Status = @Status,Received = @Received " +
@@ -626,7 +625,7 @@ namespace RALLAVIK.SMSService
 							throw new SystemException("Maximum number of Timeouts has expired.\nProcessing SMS has terminated with fatal error");
 					}
 					else
-						break;
+						throw;
 				}
 			}
 			SqlConn.Close();
@@ -634,8 +633,8 @@ namespace RALLAVIK.SMSService
 
 
 		/// <summary>
-		/// This returns the affected-row count from ExecuteNonQuery. It returns 0 when a
-		/// non-timeout SQL error ends the loop.
+		/// This returns the affected-row count from ExecuteNonQuery. A non-timeout SQL error is
+		/// passed on to the caller.
 		/// </summary>
 		internal int ExecuteSQL(string connString, string sqlString)
 		{
@@ -644,7 +643,7 @@ namespace RALLAVIK.SMSService
 
 
 			SqlCommand command = new SqlCommand();
-			SqlConnection _conn = new SqlConnection();
+			using SqlConnection _conn = new SqlConnection();
 			_conn.ConnectionString = connString;
 			// A new connection is always Closed, so this branch always opens it and the close at
 			// the end always runs.
@@ -679,7 +678,7 @@ namespace RALLAVIK.SMSService
 							throw new SystemException("Maximum number of Timeouts has expired.\nProcessing SMS has terminated with fatal error");
 					}
 					else
-						break;
+						throw;
 				}
 			}
 
@@ -700,7 +699,7 @@ namespace RALLAVIK.SMSService
 
 			SqlCommand command = new SqlCommand();
 			SqlDataReader _myDR = null;
-			SqlConnection _conn = new SqlConnection();
+			using SqlConnection _conn = new SqlConnection();
 			_conn.ConnectionString = connString;
 			if (_conn.State == System.Data.ConnectionState.Closed)
 			{
@@ -732,7 +731,7 @@ namespace RALLAVIK.SMSService
 							throw new SystemException("Maximum number of Timeouts has expired.\nProcessing SMS has terminated with fatal error");
 					}
 					else
-						break;
+						throw;
 				}
 			}
 

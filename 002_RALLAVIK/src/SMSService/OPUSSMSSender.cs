@@ -14,6 +14,9 @@ namespace RALLAVIK.SMSService
     class OPUSSMSSender
     {
         private static Dictionary<string, DataSet> AnswersDictionary;
+        // The latest successful answer processing as it stood when the run began. Every database
+        // of the run fetches its replies from there, though each one records a new time.
+        private static long _answersFromTimestamp;
         public static GeneralFunctions General
         {
             get { return OPUSSMSSender._generalFunctions; }
@@ -306,6 +309,7 @@ namespace RALLAVIK.SMSService
             // The dictionary lives only for one run and is cleared in finally, whether the run
             // succeeds or fails.
             AnswersDictionary = new Dictionary<string, DataSet>();
+            _answersFromTimestamp = ClientSettings.ClientSettingsHandler.ConfigObject.GetLatestSuccessfulAnswerProcessing();
             try
             {
                 List<RALLAVIK.SMSServiceClient.ConfigurationNs.DatabaseConfiguration> myDBSettings = ClientSettings.ClientSettingsHandler.ConfigObject.DatabasList;
@@ -367,6 +371,7 @@ namespace RALLAVIK.SMSService
             myEventLog.Source = "OPUSSMSService";
 
             AnswersDictionary = new Dictionary<string, DataSet>();
+            _answersFromTimestamp = ClientSettings.ClientSettingsHandler.ConfigObject.GetLatestSuccessfulAnswerProcessing();
             try
             {
                 List<RALLAVIK.SMSServiceClient.ConfigurationNs.DatabaseConfiguration> myDBSettings = ClientSettings.ClientSettingsHandler.ConfigObject.DatabasList;
@@ -429,7 +434,7 @@ namespace RALLAVIK.SMSService
                 // The cast fails if SenderID is DBNull, and the exception aborts processing of the
                 // whole database.
                 byte[] bEnChypted = (byte[])cr["SenderID"];
-                string sEnChrypted = Encoding.Default.GetString(bEnChypted);
+                string sEnChrypted = RALLAVIK.Crypto.Blowfish.CipherEncoding.GetString(bEnChypted);
                 string strDeChrypted = RALLAVIK.Crypto.Blowfish.Decrypt("SENDER_ID_KEY_PLACEHOLDER", sEnChrypted);
                 cr["EnChrypted"] = strDeChrypted;
             }
@@ -619,6 +624,7 @@ namespace RALLAVIK.SMSService
                         {
                             Row["MessageLabel"] = ((System.SystemException)Ex).Message;
                             Row["Status"] = (int)OPUSSMS.SMSStatus.EXCEPTION;
+                            OPUSSMSDataAccess.UpdateSMSToBase(strConn, dsSMS);
 
                             if (dsSMS.Tables.Contains("SMSSettings"))
                             {
@@ -627,9 +633,9 @@ namespace RALLAVIK.SMSService
                                 UppdateProcessInfo(strConn, dsSMS, Ex.Message.Substring(0, Math.Min(50, Ex.Message.Length)));
                             }
 
-                            // Rethrowing leaves the loop before UpdateSMSToBase. Statuses set on
-                            // earlier rows in this pass are therefore not written back by this
-                            // call.
+                            // Rethrowing leaves the loop before the UpdateSMSToBase below, so the
+                            // statuses set on earlier rows in this pass, and this row's, are
+                            // written back above.
                             throw Ex;
                         }
                     }
@@ -643,10 +649,10 @@ namespace RALLAVIK.SMSService
                     DataRow Row = dsSMS.Tables["SMS"].Rows[i];
                     string strCheckSum = ((int)Row["CheckSum"]).ToString();
                     // The checksum is stored as Blowfish-encrypted text converted to bytes with
-                    // the system default code page. The same code page must be used wherever these
+                    // Blowfish.CipherEncoding. The same code page must be used wherever these
                     // bytes are read back.
                     string strEnChrypted = RALLAVIK.Crypto.Blowfish.Encrypt("CHECKSUM_KEY_PLACEHOLDER", strCheckSum);
-                    Byte[] bEnChypted = System.Text.Encoding.Default.GetBytes(strEnChrypted);
+                    Byte[] bEnChypted = RALLAVIK.Crypto.Blowfish.CipherEncoding.GetBytes(strEnChrypted);
                     Row["RALLAVIKChrypto"] = bEnChypted;
                 }
                 OPUSSMSDataAccess.UpdateSMSChrypto(strConn, dsTempSMS);
@@ -659,7 +665,7 @@ namespace RALLAVIK.SMSService
                     DataRow Row = dsExpiredSMS.Tables["SMS"].Rows[i];
                     string strCheckSum = ((int)Row["CheckSum"]).ToString();
                     string strEnChrypted = RALLAVIK.Crypto.Blowfish.Encrypt("CHECKSUM_KEY_PLACEHOLDER", strCheckSum);
-                    Byte[] bEnChypted = System.Text.Encoding.Default.GetBytes(strEnChrypted);
+                    Byte[] bEnChypted = RALLAVIK.Crypto.Blowfish.CipherEncoding.GetBytes(strEnChrypted);
                     Row["RALLAVIKChrypto"] = bEnChypted;
                     Row["Status"] = (int)OPUSSMS.SMSStatus.EXPIRED;
 
@@ -685,7 +691,7 @@ namespace RALLAVIK.SMSService
                     DataRow Row = dsAnsweredSMS.Tables["SMS"].Rows[i];
                     string strCheckSum = ((int)Row["CheckSum"]).ToString();
                     string strEnChrypted = RALLAVIK.Crypto.Blowfish.Encrypt("CHECKSUM_KEY_PLACEHOLDER", strCheckSum);
-                    Byte[] bEnChypted = System.Text.Encoding.Default.GetBytes(strEnChrypted);
+                    Byte[] bEnChypted = RALLAVIK.Crypto.Blowfish.CipherEncoding.GetBytes(strEnChrypted);
                     Row["RALLAVIKChrypto"] = bEnChypted;
                     Row["Status"] = (int)OPUSSMS.SMSStatus.SENT_AND_ANSWERED;
                 }
@@ -718,6 +724,7 @@ namespace RALLAVIK.SMSService
             bool Processed = false;
             bool Answered = false;
             DataSet dsAccounts = null;
+            Dictionary<string, DataSet> TestedAccounts = new Dictionary<string, DataSet>();
             
             //Hämtar svar och uppdaterar SMSSettings
             for (int i = 0; i < ds.Tables["SMSSettings"].Rows.Count; i++)
@@ -756,11 +763,11 @@ namespace RALLAVIK.SMSService
                 {
                     try
                     {
-                        // When a remote ID was already tested, dsAccounts still holds the previous
-                        // iteration's result. Rows sharing that ID then get the same account
-                        // values.
+                        // Each remote ID is tested once. Rows sharing that ID get the same account
+                        // values from TestedAccounts.
                         dsAccounts = TestAccount((string)Row["EnChrypted"]);
                         ProcessedAccounts.Add((string)Row["EnChrypted"], true);
+                        TestedAccounts[(string)Row["EnChrypted"]] = dsAccounts;
                     }
                     catch (System.SystemException Ex)
                     {
@@ -768,6 +775,7 @@ namespace RALLAVIK.SMSService
                         throw Ex;
                     }
                 }
+                dsAccounts = TestedAccounts[(string)Row["EnChrypted"]];
 
                 // An "account" table means the test succeeded. A "result" table carries the
                 // gateway's message. If neither exists, the row keeps its old values and is still
@@ -832,7 +840,7 @@ namespace RALLAVIK.SMSService
                 // get last timestamp from clientsettings, if its 0, it means this is first run and we need collected
                 // stamp for answers from last month (30 days) to be safe
                 // else we clone the timestamp and remove 5 min overlap incase timestamps arent 100% synced between data transfers
-                long lngTimestamp = ClientSettings.ClientSettingsHandler.ConfigObject.GetLatestSuccessfulAnswerProcessing();
+                long lngTimestamp = _answersFromTimestamp;
 
                 // A value of zero means no previous successful run. 30 days is 2,592,000,000 ms
                 // before now.
@@ -895,7 +903,7 @@ namespace RALLAVIK.SMSService
                             // is read as int. The cast must match the column type.
                             string strCheckSum = ((long)Row["CheckSum"]).ToString();
                             string strEnChrypted = RALLAVIK.Crypto.Blowfish.Encrypt("CHECKSUM_KEY_PLACEHOLDER", strCheckSum);
-                            Byte[] bEnChypted = System.Text.Encoding.Default.GetBytes(strEnChrypted);
+                            Byte[] bEnChypted = RALLAVIK.Crypto.Blowfish.CipherEncoding.GetBytes(strEnChrypted);
                             Row["RALLAVIKChrypto"] = bEnChypted;
                         }
                         else

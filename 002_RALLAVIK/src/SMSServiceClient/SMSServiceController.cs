@@ -73,8 +73,9 @@ namespace RALLAVIK.SMSServiceClient
                         {
                             serviceImagePath = serviceImagePath.Replace("\"", "");
                         }
-                        // This is an exact, case-sensitive comparison of the full path.
-                        if (serviceImagePath == imagePath)
+                        // Windows paths ignore letter case, and so does this comparison of the
+                        // full path.
+                        if (String.Equals(serviceImagePath, imagePath, StringComparison.OrdinalIgnoreCase))
                         {
                             serviceName = service["Name"].ToString();
                             break;

@@ -543,6 +543,11 @@ namespace RALLAVIK.SMSServiceClient
             // numTimeZoneOffset
             // 
             this.numTimeZoneOffset.Location = new System.Drawing.Point(223, 18);
+            this.numTimeZoneOffset.Minimum = new decimal(new int[] {
+            12,
+            0,
+            0,
+            -2147483648});
             this.numTimeZoneOffset.Name = "numTimeZoneOffset";
             this.numTimeZoneOffset.Size = new System.Drawing.Size(44, 20);
             this.numTimeZoneOffset.TabIndex = 16;
@@ -1104,6 +1109,11 @@ namespace RALLAVIK.SMSServiceClient
 
         private void cboServer_SelectedIndexChanged(object sender, EventArgs e)
         {
+            // Add and Save clear the server box, which leaves no server selected to list.
+            if (cboServer.SelectedItem == null)
+            {
+                return;
+            }
             // Lets pending UI messages run before the database list is read, which can take time.
             Application.DoEvents();
             GeneralFunctions aGeneralFunctions = new GeneralFunctions();

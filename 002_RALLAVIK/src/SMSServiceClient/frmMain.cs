@@ -307,6 +307,7 @@ namespace RALLAVIK.SMSServiceClient
                 {
                     foreach (var process in processes)
                     {
+                        if (process.Id == Process.GetCurrentProcess().Id) continue;
                         ShowWindow(process.MainWindowHandle, SW_SHOW);
                         break;
                     }
@@ -363,7 +364,7 @@ namespace RALLAVIK.SMSServiceClient
 
         [DllImport("user32.dll")]
         public static extern bool ShowWindow(IntPtr handle, uint nCmdShow);
-        private const uint SW_SHOW = 10;
+        private const uint SW_SHOW = 5;
 
         #endregion
 
@@ -435,6 +436,7 @@ namespace RALLAVIK.SMSServiceClient
 
                 }
                 _frmSMSClient.WindowState = FormWindowState.Normal;
+                _frmSMSClient.FormClosed -= _frmSMSClient_FormClosed;
                 _frmSMSClient.FormClosed += _frmSMSClient_FormClosed;
                 _frmSMSClient.Show();
                 _frmSMSClient.Activate();
@@ -514,6 +516,7 @@ namespace RALLAVIK.SMSServiceClient
 
             }
 
+            Icon previousIcon = notifyIcon1.Icon;
             switch (smsServiceController.Status)
             {
                 case ServiceControllerStatus.Running:
@@ -552,6 +555,11 @@ namespace RALLAVIK.SMSServiceClient
                     notifyIcon1.Icon = new Icon(GetType(), "Images.Stopped.ico");
                     break;
             }
+            // The icon replaced on this tick is released.
+            if (previousIcon != null && previousIcon != notifyIcon1.Icon)
+            {
+                previousIcon.Dispose();
+            }
             //Sets notifyicon text
             if (_hasSMStoSend)
             {
@@ -572,10 +580,13 @@ namespace RALLAVIK.SMSServiceClient
         /// </summary>
         private void Form1_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
-            // In single-instance mode, closing the tray form only minimizes it and cancels the
-            // close, so the program stays in the tray. In multi-instance mode the close goes
+            // In single-instance mode, a user's close of the tray form only minimizes it and
+            // cancels the close, so the program stays in the tray; Application.Exit (the Exit
+            // menu) and a Windows shutdown still close it. In multi-instance mode the close goes
             // through. Type.GetType with this name resolves only within the executing assembly.
-            if (!_multiInstance && sender.GetType() == Type.GetType("RALLAVIK.SMSServiceClient.frmMain"))
+            FormClosingEventArgs closing = e as FormClosingEventArgs;
+            if (!_multiInstance && sender.GetType() == Type.GetType("RALLAVIK.SMSServiceClient.frmMain")
+                && (closing == null || closing.CloseReason == CloseReason.UserClosing))
             {
                 this.WindowState = FormWindowState.Minimized;
                 e.Cancel = true;

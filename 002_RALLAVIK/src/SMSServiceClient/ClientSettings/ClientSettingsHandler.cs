@@ -122,14 +122,16 @@ namespace RALLAVIK.SMSServiceClient.ClientSettings
                                 serviceExePath = serviceExePath.Replace("\"", "");
 
                         // Check if we've found the service with our WMI path
-                        if (serviceExePath == smsPath)
+                        if (String.Equals(serviceExePath, smsPath, StringComparison.OrdinalIgnoreCase))
                         {
                             // A stopped service reports ProcessId 0; this throw is swallowed by
-                            // the catch below, so the scan continues and may end with pid 0.
+                            // the catch below, so the scan continues and ends with pid 0.
                             if (pid == 0)
                                 throw new InvalidOperationException("Service is not running");
                             break;
                         }
+                        // Another service's process id is not kept.
+                        pid = 0;
                     }
                     catch { }
                     
@@ -142,7 +144,7 @@ namespace RALLAVIK.SMSServiceClient.ClientSettings
         private static string GetSmsServiceWMIPath()
         {
             // Expects the service executable beside the client's assembly; the comparison with
-            // PathName is an exact, case-sensitive string match.
+            // PathName ignores letter case, as Windows paths do.
             return Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), "OPUSSMSService.exe");
         }
 

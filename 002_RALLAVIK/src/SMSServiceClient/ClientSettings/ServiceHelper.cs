@@ -134,12 +134,11 @@ namespace RALLAVIK.SMSServiceClient.ClientSettings
         {
             try
             {
-                ManagementObjectSearcher wmiService;
                 string startMode = "";
                 // Escapes backslashes and quotes so the name can't break out of the WQL string
                 // literal; null becomes an empty name that matches nothing.
                 string escapedName = (serviceName ?? "").Replace("\\", "\\\\").Replace("'", "\\'");
-                wmiService = new ManagementObjectSearcher("SELECT * FROM Win32_Service WHERE Name='" + escapedName + "'");
+                using ManagementObjectSearcher wmiService = new ManagementObjectSearcher("SELECT * FROM Win32_Service WHERE Name='" + escapedName + "'");
                 foreach (ManagementObject service in wmiService.Get())
                 {
                     // Service names are unique, so at most one row is expected; with none, the
