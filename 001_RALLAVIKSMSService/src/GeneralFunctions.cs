@@ -538,7 +538,7 @@ namespace RALLAVIK.SMSService
                 string sqlCommandString = "Select count(*) from SMS WHERE Status in (1,32) AND " + OPUSSMSDataAccess.GetDateSql + " BETWEEN Scheduled AND Expire";
 
                 // The cast assumes count(*) comes back as a boxed int.
-                int iNosms = (int)smsData.GetSingelData(dbconnection, sqlCommandString);
+                int iNosms = (int)smsData.GetSingleData(dbconnection, sqlCommandString);
                 if (iNosms > 0)
                 {
                     SettingsHandler.ConfigObject.HasSmsToSend = true;
@@ -566,7 +566,7 @@ namespace RALLAVIK.SMSService
                 string sqlCommandString = "Select count(*) from SMS WHERE Status in (1,32) AND " + OPUSSMSDataAccess.GetDateSql + " BETWEEN Scheduled AND Expire";
 
                 // Only positive counts are added to the total.
-                int iNosms = (int)smsData.GetSingelData(dbconnection, sqlCommandString);
+                int iNosms = (int)smsData.GetSingleData(dbconnection, sqlCommandString);
                 if (iNosms > 0)
                 {
                     iTotalNosms = iTotalNosms + iNosms;
@@ -586,7 +586,7 @@ namespace RALLAVIK.SMSService
             string dbconnection = OPUSSMSDataAccess.GetConnectionString(dbSetting);
             string sqlCommandString = "Select count(*) from SMS WHERE Status in (1,32) AND " + OPUSSMSDataAccess.GetDateSql + " BETWEEN Scheduled AND Expire";
 
-            return (int)smsData.GetSingelData(dbconnection, sqlCommandString);
+            return (int)smsData.GetSingleData(dbconnection, sqlCommandString);
 
         }
 
@@ -601,7 +601,7 @@ namespace RALLAVIK.SMSService
             string sqlCommandString = "Select count(*) from SMSService";
             // Any non-zero count means a row exists. The result chooses between INSERT and UPDATE
             // in SetStartServiceInfo.
-            if ((int)smsData.GetSingelData(dbconnection, sqlCommandString) == 0)
+            if ((int)smsData.GetSingleData(dbconnection, sqlCommandString) == 0)
             {
                 return false;
             }
@@ -696,7 +696,7 @@ namespace RALLAVIK.SMSService
                     if (CheckSMSServiceInfoExists(dbSetting))
                     {
                         string sqlCommandString = "SELECT ComputerName FROM SMSService";
-                        computerName = (string)smsData.GetSingelData(dbconnection, sqlCommandString);
+                        computerName = (string)smsData.GetSingleData(dbconnection, sqlCommandString);
                         if (serviceComputerName != computerName)
                         {
                             return false;
@@ -727,7 +727,7 @@ namespace RALLAVIK.SMSService
                     if (CheckSMSServiceInfoExists(dbSetting))
                     {
                         string sqlCommandString = "SELECT ProcessTime FROM SMSService";
-                        DateTime processTime = (DateTime)smsData.GetSingelData(dbconnection, sqlCommandString);
+                        DateTime processTime = (DateTime)smsData.GetSingleData(dbconnection, sqlCommandString);
                         // DateDiff subtracts the second date from the first. A value under 1 means
                         // the stored ProcessTime is less than a minute old or lies in the future.
                         // For example, now 10:05:00 against a stored 10:04:30 gives 0.5, which

@@ -58,25 +58,25 @@ namespace RALLAVIK.SMSService
         /// </summary>
         internal void UpdateDeliveryStatus(long externalId, int smsSupplierId, short deliveryStatus, string connectionString)
         {
-            var strSqlInsert = "UPDATE SMS SET DeliveryStatus = @DeliveryStatus WHERE ExternalID = @ExternalID AND SMS_SupplierID = @SMSSupplierID";
-            using (var scnInsert = new SqlConnection(connectionString))
+            var strSqlUpdate = "UPDATE SMS SET DeliveryStatus = @DeliveryStatus WHERE ExternalID = @ExternalID AND SMS_SupplierID = @SMSSupplierID";
+            using (var scnUpdate = new SqlConnection(connectionString))
             {
-                using (var cmdInsert = new SqlCommand(strSqlInsert, scnInsert))
+                using (var cmdUpdate = new SqlCommand(strSqlUpdate, scnUpdate))
                 {
                     var prmDeliveryStatus = new SqlParameter("@DeliveryStatus", SqlDbType.SmallInt);
                     prmDeliveryStatus.Value = deliveryStatus;
-                    cmdInsert.Parameters.Add(prmDeliveryStatus);
+                    cmdUpdate.Parameters.Add(prmDeliveryStatus);
 
                     var prmExternalId = new SqlParameter("@ExternalID", SqlDbType.BigInt);
                     prmExternalId.Value = externalId;
-                    cmdInsert.Parameters.Add(prmExternalId);
+                    cmdUpdate.Parameters.Add(prmExternalId);
 
                     var prmSMSSupplier = new SqlParameter("@SMSSupplierID", SqlDbType.Int);
                     prmSMSSupplier.Value = smsSupplierId;
-                    cmdInsert.Parameters.Add(prmSMSSupplier);
+                    cmdUpdate.Parameters.Add(prmSMSSupplier);
 
-                    cmdInsert.CommandTimeout = TimeoutSeconds;
-                    scnInsert.Open();
+                    cmdUpdate.CommandTimeout = TimeoutSeconds;
+                    scnUpdate.Open();
                     // i counts attempts. It is raised before the call, so the throw comes after
                     // the TimeoutTries-th timeout. With 5 tries that is calls 1–5, and the fifth
                     // timeout throws.
@@ -85,7 +85,7 @@ namespace RALLAVIK.SMSService
                         try
                         {
                             i++;
-                            cmdInsert.ExecuteReader();
+                            cmdUpdate.ExecuteReader();
                             break;
                         }
                         catch (SqlException Ex)
@@ -105,7 +105,7 @@ namespace RALLAVIK.SMSService
                         }
                     }
 
-                    scnInsert.Close();
+                    scnUpdate.Close();
                 }
             }
         }
@@ -1110,7 +1110,7 @@ namespace RALLAVIK.SMSService
         /// Returns the first column of the first row, or 0 when the query returns no row. A
         /// database NULL comes back as DBNull, not 0.
         /// </summary>
-        internal object GetSingelData(string connString, string sqlString)
+        internal object GetSingleData(string connString, string sqlString)
         {
             object ret = null;
             var close = false;
@@ -1138,7 +1138,7 @@ namespace RALLAVIK.SMSService
                 {
                     if (Ex.Number == -2)
                     {
-                        _generalFunctions.WriteEventLog("Timeout in GetSingelData");
+                        _generalFunctions.WriteEventLog("Timeout in GetSingleData");
                         if (i < TimeoutTries)
                         {
                             continue;

@@ -725,7 +725,7 @@ namespace RALLAVIK.SMSService
                 // failure may occur before it exists.
                 if (dataset.Tables.Contains("SMSSettings"))
                 {
-                    UppdateProcessInfo(strConn, dataset, GeneralFunctions.Truncate(ex.Message, 50));
+                    UpdateProcessInfo(strConn, dataset, GeneralFunctions.Truncate(ex.Message, 50));
                 }
                 throw ex;
             }
@@ -740,12 +740,12 @@ namespace RALLAVIK.SMSService
             // fetches the rows to send.
             if ((IncludeSaturday) && (IncludeSunday))
             {
-                DateTime Yesterday = General.GetLocalNow().AddDays(1);
-                DateTime TomorrowShortly = General.GetLocalNow().AddDays(2);
+                DateTime Tomorrow = General.GetLocalNow().AddDays(1);
+                DateTime DayAfterTomorrow = General.GetLocalNow().AddDays(2);
 
                 try
                 {
-                    dataset = OPUSSMSDataAccess.GetSMSFromDataBase(strConn, Yesterday, TomorrowShortly, true);
+                    dataset = OPUSSMSDataAccess.GetSMSFromDataBase(strConn, Tomorrow, DayAfterTomorrow, true);
                 }
                 catch (Exception ex)
                 {
@@ -791,12 +791,12 @@ namespace RALLAVIK.SMSService
         {
             if ((IncludeSaturday) && (IncludeSunday))
             {
-                DateTime Yesterday = General.GetLocalNow().AddDays(1);
-                DateTime TomorrowShortly = General.GetLocalNow().AddDays(2);
+                DateTime Tomorrow = General.GetLocalNow().AddDays(1);
+                DateTime DayAfterTomorrow = General.GetLocalNow().AddDays(2);
 
                 try
                 {
-                    dataset = OPUSSMSDataAccess.GetSMSFromDataBase(strConn, Yesterday, TomorrowShortly, false);
+                    dataset = OPUSSMSDataAccess.GetSMSFromDataBase(strConn, Tomorrow, DayAfterTomorrow, false);
                     // The fetched rows are marked in process immediately, so a concurrent reader
                     // does not take the same messages.
                     dataset = OPUSSMSDataAccess.UpdateInProcess(strConn, dataset);
@@ -1081,7 +1081,7 @@ namespace RALLAVIK.SMSService
                 OPUSSMSDataAccess.UpdateSMSToBase(strConn, dataset);
                 if (dataset.Tables.Contains("SMSSettings"))
                 {
-                    UppdateProcessInfo(strConn, dataset, GeneralFunctions.Truncate(ex.Message, 50));
+                    UpdateProcessInfo(strConn, dataset, GeneralFunctions.Truncate(ex.Message, 50));
                 }
                 throw ex;
             }
@@ -1089,7 +1089,7 @@ namespace RALLAVIK.SMSService
 
         private static void ProcessAccountInfo(string strConn, DataSet dataset)
         {
-            List<string> uniqueAdressAndIDCollection = new List<string>();
+            List<string> uniqueAddressAndIDCollection = new List<string>();
 
             // uniqueAccountID + "exception information ToString()
             Dictionary<string, string> errors = new Dictionary<string, string>();
@@ -1120,9 +1120,9 @@ namespace RALLAVIK.SMSService
 
                 // Replies are fetched once per unique supplier and account in this database. A
                 // failure is remembered, so every settings row on that account is marked failed.
-                if (uniqueAdressAndIDCollection.Contains(uniqueAccountString) == false)
+                if (uniqueAddressAndIDCollection.Contains(uniqueAccountString) == false)
                 {
-                    uniqueAdressAndIDCollection.Add(uniqueAccountString);
+                    uniqueAddressAndIDCollection.Add(uniqueAccountString);
 
                     try
                     {
@@ -1179,9 +1179,9 @@ namespace RALLAVIK.SMSService
         {
             DataSet dsAccountInfo = null;
 
-            var accountUniqeId = smsSettings.UniqueAccountId();
+            var accountUniqueId = smsSettings.UniqueAccountId();
 
-            if (testedAccountsTwentyFirst.ContainsKey(accountUniqeId) == false)
+            if (testedAccountsTwentyFirst.ContainsKey(accountUniqueId) == false)
             {
                 //Noticed one of the tests is bad, but the other is good (2009-03-11)
                 //Because we cant test each user at a time, we test all users.
@@ -1190,8 +1190,8 @@ namespace RALLAVIK.SMSService
 
                 try
                 {
-                    dsAccountInfo = TestAccount(accountUniqeId);
-                    testedAccountsTwentyFirst.Add(accountUniqeId, dsAccountInfo);
+                    dsAccountInfo = TestAccount(accountUniqueId);
+                    testedAccountsTwentyFirst.Add(accountUniqueId, dsAccountInfo);
                 }
                 catch (Exception ex)
                 {
@@ -1202,7 +1202,7 @@ namespace RALLAVIK.SMSService
             else
             {
                 // account are already tested and we don't need to test it again, can save a httprequest by getting the saved dataset
-                dsAccountInfo = testedAccountsTwentyFirst[accountUniqeId] as DataSet;
+                dsAccountInfo = testedAccountsTwentyFirst[accountUniqueId] as DataSet;
             }
 
             // A response without an "account" table or a "result" table leaves the row untouched.
@@ -1252,7 +1252,7 @@ namespace RALLAVIK.SMSService
         /// </summary>
         /// <param name="strConn">connectionstring to database</param>
         /// <param name="dataset">the dataset to update</param>
-        private static void UppdateProcessInfo(string strConn, DataSet dataset, string message)
+        private static void UpdateProcessInfo(string strConn, DataSet dataset, string message)
         {
             // Every settings row gets the same message, because the failure is not tied to one
             // account.
@@ -1319,12 +1319,12 @@ namespace RALLAVIK.SMSService
                             case "REPLY":
                                 {
                                     string sender = drReply["msisdn"].ToString();
-                                    string strrTime = drReply["replyTimestamp"].ToString();
+                                    string strReplyTime = drReply["replyTimestamp"].ToString();
                                     string strcollectedTime = drReply["timestamp"].ToString();
-                                    long timeStamp = Convert.ToInt64(strrTime);
+                                    long timeStamp = Convert.ToInt64(strReplyTime);
                                     long collectedTime = Convert.ToInt64(strcollectedTime);
 
-                                    timeStamp = Convert.ToInt64(strrTime);
+                                    timeStamp = Convert.ToInt64(strReplyTime);
                                     DateTime answerTime = GetTimeFromTimeStamp(timeStamp);
                                     // The string "0" means the gateway recorded no collection
                                     // time, so the current local time is used instead.
@@ -1378,19 +1378,19 @@ namespace RALLAVIK.SMSService
                 //Make CheckSum into an RALLAVIKChrypto and save it to database
                 for (int i = 0; i < dsSmsReply.SMSReply.Rows.Count; i++)
                 {
-                    DataRow drSmsRewply = dsSmsReply.SMSReply.Rows[i];
+                    DataRow drSmsReply = dsSmsReply.SMSReply.Rows[i];
 
                     // A positive SMSReplyID means the insert matched the reply to a sent SMS. Only
                     // those rows get a checksum cipher written back.
-                    if ((int)drSmsRewply["SMSReplyID"] > 0)
+                    if ((int)drSmsReply["SMSReplyID"] > 0)
                     {
-                        String strSmsRewply = ((long)drSmsRewply["CheckSum"]).ToString();
+                        String strSmsReply = ((long)drSmsReply["CheckSum"]).ToString();
 
-                        String strSmsRewplyEncrypted = RALLAVIK.Crypto.Blowfish.Encrypt("<checksum-encryption-key>", strSmsRewply);
+                        String strSmsReplyEncrypted = RALLAVIK.Crypto.Blowfish.Encrypt("<checksum-encryption-key>", strSmsReply);
 
-                        Byte[] byteSmsRewply;
-                        byteSmsRewply = RALLAVIK.Crypto.Blowfish.CipherEncoding.GetBytes(strSmsRewplyEncrypted);
-                        drSmsRewply["RALLAVIKChrypto"] = byteSmsRewply;
+                        Byte[] byteSmsReply;
+                        byteSmsReply = RALLAVIK.Crypto.Blowfish.CipherEncoding.GetBytes(strSmsReplyEncrypted);
+                        drSmsReply["RALLAVIKChrypto"] = byteSmsReply;
                     }
                     else //Since we were unable to match this answer with an SMS we do not need to try again. So set the SMSReplyID = -1/-2/-3 and removethe corresponding answers..
                     {

@@ -161,7 +161,7 @@ namespace RALLAVIK.SMSService
                 _polling = true;
                 timer1.Start();
                 // Replaces the 10 second designer interval with the configured one.
-                timer1.Interval = GetPoolingInterval();
+                timer1.Interval = GetPollingInterval();
                 StartUpSettingsService();
             }
             catch (Exception ex)
@@ -216,7 +216,7 @@ namespace RALLAVIK.SMSService
                 // without a restart.
                 if (command == 128) //Interval changed command
                 {
-                    timer1.Interval = GetPoolingInterval();
+                    timer1.Interval = GetPollingInterval();
                 }
                 else if (command == 130) //Custom command for manual SMS send
                 {
@@ -236,7 +236,7 @@ namespace RALLAVIK.SMSService
                 // The timer is disabled while sending so a slow run never overlaps the next tick,
                 // and re-enabled in both paths unless the service was paused or stopped meanwhile.
                 timer1.Enabled = false;
-                timer1.Interval = GetPoolingInterval();
+                timer1.Interval = GetPollingInterval();
                 OPUSSMSSender.ProcessSMS();
                 timer1.Enabled = _polling;
             }
@@ -248,7 +248,7 @@ namespace RALLAVIK.SMSService
 
         }
         
-        private int GetPoolingInterval()
+        private int GetPollingInterval()
         {
             // PollingInterval is in minutes, e.g. 5 gives 300000 ms. Zero or a negative value
             // makes the Interval setter throw.

@@ -144,8 +144,8 @@ namespace OPUSSMS.Tests
 
             var access = new OPUSSMSDataAccess();
             Assert.Equal(2, access.ExecuteSQL(db.ConnectionString, "Update SMS set InfoText = 'x'"));
-            Assert.Equal("x", access.GetSingelData(db.ConnectionString, "SELECT InfoText FROM SMS"));
-            Assert.Equal(0, access.GetSingelData(db.ConnectionString, "SELECT InfoText FROM SMS WHERE SMSID = 0"));
+            Assert.Equal("x", access.GetSingleData(db.ConnectionString, "SELECT InfoText FROM SMS"));
+            Assert.Equal(0, access.GetSingleData(db.ConnectionString, "SELECT InfoText FROM SMS WHERE SMSID = 0"));
         }
 
         [Fact]
@@ -163,7 +163,7 @@ namespace OPUSSMS.Tests
             Assert.Throws<SqlException>(() => OPUSSMSDataAccess.GetSMSFromDataBase(empty));
             Assert.Throws<SqlException>(() => OPUSSMSDataAccess.UpdateSMSToBase(empty, ds));
             Assert.Throws<SqlException>(() => access.UpdateDeliveryStatus(555, 1, 4, empty));
-            Assert.Throws<SqlException>(() => access.GetSingelData(empty, "SELECT count(*) FROM SMS"));
+            Assert.Throws<SqlException>(() => access.GetSingleData(empty, "SELECT count(*) FROM SMS"));
             Assert.Throws<SqlException>(() => access.ExecuteSQL(db.ConnectionString, "Update Missing set InfoText = 'x'"));
         }
     }

@@ -38,7 +38,7 @@ namespace SMSServiceClient.Tests
 
             Assert.Throws<SqlException>(() => OPUSSMSDataAccess.UpdateSMSToBase(empty, ds));
             Assert.Throws<SqlException>(() => OPUSSMSDataAccess.GetSMSFromDataBase(empty));
-            Assert.Throws<SqlException>(() => access.GetSingelData(empty, "SELECT count(*) FROM SMS"));
+            Assert.Throws<SqlException>(() => access.GetSingleData(empty, "SELECT count(*) FROM SMS"));
             Assert.Throws<SqlException>(() => access.ExecuteSQL(empty, "Update SMS set InfoText = 'x'"));
         }
     }

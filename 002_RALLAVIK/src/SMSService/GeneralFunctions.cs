@@ -627,7 +627,7 @@ namespace RALLAVIK.SMSService
             sqlToRun = "select sc.name from syscolumns sc join sysobjects so on sc.id = so.id where so.name = 'SMS' and sc.name = 'DeliveryStatus'";
             // The update runs only when the SMS table has a DeliveryStatus column. Otherwise 0 is
             // returned.
-            if (data.GetSingelData(connectionString, sqlToRun).ToString() == "DeliveryStatus")
+            if (data.GetSingleData(connectionString, sqlToRun).ToString() == "DeliveryStatus")
             {
                 sqlToRun = "Update SMS set DeliveryStatus = " + 
                         DeliveryStatus.ToString() +
@@ -696,7 +696,7 @@ namespace RALLAVIK.SMSService
             // CreateGetDateSql, lies between Scheduled and Expire inclusive.
             String SQL = "SELECT COUNT(*) FROM SMS WHERE Status IN (1,32) AND " + CreateGetDateSql() + " BETWEEN Scheduled AND Expire";
             // The cast assumes COUNT(*) comes back as a boxed int.
-            int numSMStoSend = (int)data.GetSingelData(connString, SQL);
+            int numSMStoSend = (int)data.GetSingleData(connString, SQL);
             return numSMStoSend;
         }
 
@@ -706,7 +706,7 @@ namespace RALLAVIK.SMSService
             OPUSSMSDataAccess data = new OPUSSMSDataAccess();
             String connString = OPUSSMSDataAccess.GetConnectionString(dbSetting);
             String SQL = "Select count(*) from SMSService";
-            int cnt = (int)data.GetSingelData(connString, SQL);
+            int cnt = (int)data.GetSingleData(connString, SQL);
             if (cnt == 0)
             {
                 return false;
@@ -789,7 +789,7 @@ namespace RALLAVIK.SMSService
                     String SQL = "Select ComputerName from SMSService";
                     // Any database whose registered computer name differs from this machine's
                     // makes the whole check fail at once.
-                    registeredComputerName = (String)data.GetSingelData(connString, SQL);
+                    registeredComputerName = (String)data.GetSingleData(connString, SQL);
                     if (computerName != registeredComputerName)
                     {
                         return false;
@@ -814,7 +814,7 @@ namespace RALLAVIK.SMSService
                     SQL = "Select ProcessTime from SMSService";
                     // The cast requires the ProcessTime column to be non-null. A DBNull value
                     // throws here.
-                    DateTime dt = (DateTime)data.GetSingelData(connString, SQL);
+                    DateTime dt = (DateTime)data.GetSingleData(connString, SQL);
                     // DateDiff returns Now minus the stored time in minutes. A value under 1 means
                     // the service wrote ProcessTime less than a minute ago, and the check fails. A
                     // stored time in the future also gives a negative value and fails.

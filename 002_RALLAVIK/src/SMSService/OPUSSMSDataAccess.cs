@@ -692,7 +692,7 @@ namespace RALLAVIK.SMSService
 		/// This reads the first column of the first row only. It returns a boxed int 0 when there
 		/// are no rows or no reader.
 		/// </summary>
-		internal object GetSingelData(string connString, string sqlString)
+		internal object GetSingleData(string connString, string sqlString)
 		{
 			object val = null;
 			bool openedConnection = false;
@@ -726,7 +726,7 @@ namespace RALLAVIK.SMSService
 					if (ex.Number == -2)
 					{
 						//Timeout
-						_generalFunctions.WriteEventLog("Timeout in GetSingelData");
+						_generalFunctions.WriteEventLog("Timeout in GetSingleData");
 						if (loopCounter >= TimeoutTries)
 							throw new SystemException("Maximum number of Timeouts has expired.\nProcessing SMS has terminated with fatal error");
 					}

@@ -630,7 +630,7 @@ namespace RALLAVIK.SMSService
                             {
                                 // Math.Min keeps Substring in range for messages shorter than 50
                                 // characters.
-                                UppdateProcessInfo(strConn, dsSMS, Ex.Message.Substring(0, Math.Min(50, Ex.Message.Length)));
+                                UpdateProcessInfo(strConn, dsSMS, Ex.Message.Substring(0, Math.Min(50, Ex.Message.Length)));
                             }
 
                             // Rethrowing leaves the loop before the UpdateSMSToBase below, so the
@@ -703,7 +703,7 @@ namespace RALLAVIK.SMSService
             {
                 if (dsSMS.Tables.Contains("SMSSettings"))
                 {
-                    UppdateProcessInfo(strConn, dsSMS, Ex.Message.Substring(0, Math.Min(50, Ex.Message.Length)));
+                    UpdateProcessInfo(strConn, dsSMS, Ex.Message.Substring(0, Math.Min(50, Ex.Message.Length)));
                 }
                 throw Ex;
             }
@@ -824,7 +824,7 @@ namespace RALLAVIK.SMSService
         /// This writes the same message into ProcessResult on every settings row in the set, then
         /// saves them all. The callers pass at most 50 characters.
         /// </summary>
-        private static void UppdateProcessInfo(string strConn, DataSet ds, string message)
+        private static void UpdateProcessInfo(string strConn, DataSet ds, string message)
         {
             for (int i = 0; i < ds.Tables["SMSSettings"].Rows.Count; i++)
             {
