@@ -390,7 +390,7 @@ namespace RALLAVIK.SMSService
 
 
             // Bit 1 of SendExceptions turns on the night pause.
-            if ((SettingsHandler.ConfigObject.SendExceptions & 1) == 1)
+            if ((SettingsHandler.ConfigObject.SendExceptions & (int)SendExceptions.timeInterval) == (int)SendExceptions.timeInterval)
             {
                 string exceptionFromHour = SettingsHandler.ConfigObject.FromExceptionHour;
                 exceptionToHour = SettingsHandler.ConfigObject.ToExceptionHour;
@@ -619,18 +619,18 @@ namespace RALLAVIK.SMSService
             // normal sending.
             if (ManualModeNow(false))
             {
-                return 3;
+                return (int)SMSMode.Manual;
             }
             else
             {
 
                 if (TimeExceptionNow(false) || DayExceptionNow(false))
                 {
-                    return 2;
+                    return (int)SMSMode.OSA;
                 }
                 else
                 {
-                    return 1;
+                    return (int)SMSMode.Auto;
                 }
             }
         }
@@ -649,7 +649,7 @@ namespace RALLAVIK.SMSService
 
             int iSendExceptions = SettingsHandler.ConfigObject.SendExceptions;
 
-            if ((iSendExceptions & 1) == 1)
+            if ((iSendExceptions & (int)SendExceptions.timeInterval) == (int)SendExceptions.timeInterval)
             {
                 //Night pause
                 string exceptionToHour = "07:00";
@@ -666,12 +666,12 @@ namespace RALLAVIK.SMSService
                 pauseTomTime = new DateTime(1970, 1, 1, exceptionToHourHour, exceptionToHourMinute, 0, 0);
             }
 
-            if ((iSendExceptions & 2) == 2)
+            if ((iSendExceptions & (int)SendExceptions.saturday) == (int)SendExceptions.saturday)
             {
 
                 pauseOnSaturday = true;
             }
-            if ((iSendExceptions & 4) == 4)
+            if ((iSendExceptions & (int)SendExceptions.sunday) == (int)SendExceptions.sunday)
             {
 
                 pauseOnSunday = true;
@@ -766,25 +766,25 @@ namespace RALLAVIK.SMSService
                 switch (howtocompare.ToLower())
                 {
                     case "m":
-                        diff = Convert.ToDouble(TS.TotalMinutes);
+                        diff = TS.TotalMinutes;
                         break;
                     case "s":
-                        diff = Convert.ToDouble(TS.TotalSeconds);
+                        diff = TS.TotalSeconds;
                         break;
                     case "t":
                         diff = Convert.ToDouble(TS.Ticks);
                         break;
                     case "mm":
-                        diff = Convert.ToDouble(TS.TotalMilliseconds);
+                        diff = TS.TotalMilliseconds;
                         break;
                     case "yyyy":
-                        diff = Convert.ToDouble(TS.TotalDays / 365);
+                        diff = TS.TotalDays / 365;
                         break;
                     case "q":
-                        diff = Convert.ToDouble(TS.TotalDays / 365 / 4);
+                        diff = TS.TotalDays / 365 / 4;
                         break;
                     default:
-                        diff = Convert.ToDouble(TS.TotalDays);
+                        diff = TS.TotalDays;
                         break;
                 }
             }

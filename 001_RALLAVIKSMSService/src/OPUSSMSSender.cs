@@ -619,7 +619,7 @@ namespace RALLAVIK.SMSService
                 DataRow drSmsSettings = dataset.Tables["SMSSettings"].Rows[i];
                 int smsSupplierId = DBFunctions.RallavikConvertDBNull.NullToShort(drSmsSettings["SMS_SupplierId"]);
 
-                if (smsSupplierId == 1)
+                if (smsSupplierId == (int)SMS_SupplierId.TwentyFirst)
                 {
                     byte[] cpData = DBFunctions.RallavikConvertDBNull.NullToByteArray(drSmsSettings["SenderID"]);
                     string CryptedString = RALLAVIK.Crypto.Blowfish.CipherEncoding.GetString(cpData);
@@ -627,7 +627,7 @@ namespace RALLAVIK.SMSService
                     string DecryptedString = RALLAVIK.Crypto.Blowfish.Decrypt("<settings-encryption-key>", CryptedString);
                     drSmsSettings["DecryptedData"] = DecryptedString;
                 }
-                else if (smsSupplierId == 2)
+                else if (smsSupplierId == (int)SMS_SupplierId.LinkMobility)
                 {
                     byte[] cpData = DBFunctions.RallavikConvertDBNull.NullToByteArray(drSmsSettings["LinkMobilityPassword"]);
                     string CryptedString = RALLAVIK.Crypto.Blowfish.CipherEncoding.GetString(cpData);
@@ -703,7 +703,7 @@ namespace RALLAVIK.SMSService
                 // Check for expired sms
                 DataSet dsExpired = OPUSSMSDataAccess.GetExpiredSMSFromDataBase(strConn);
                 // Expired messages get status 64 together with a fresh checksum cipher.
-                UpdateAndSaveRallavikChryptoInDataSet(dsExpired, strConn, 64);
+                UpdateAndSaveRallavikChryptoInDataSet(dsExpired, strConn, (int)OPUSSMS.SMSStatus.EXPIRED);
                 dsExpired.Dispose();
                 Settings.SettingsHandler.ConfigObject.HasSmsToSend = false;
 
@@ -716,7 +716,7 @@ namespace RALLAVIK.SMSService
                 DataSet dsAnswered = OPUSSMSDataAccess.GetAnsweredSMSFromDataBase(strConn);
                 // Status 4 goes through the answered mapping in
                 // UpdateAndSaveRallavikChryptoInDataSet. Already-answered states keep their group.
-                UpdateAndSaveRallavikChryptoInDataSet(dsAnswered, strConn, 4);
+                UpdateAndSaveRallavikChryptoInDataSet(dsAnswered, strConn, (int)OPUSSMS.SMSStatus.SENT_AND_ANSWERED);
                 dsAnswered.Dispose();
             }
             catch (Exception ex)
@@ -880,7 +880,7 @@ namespace RALLAVIK.SMSService
                                 break;
                         }
                     }
-                    else if (status == 4)
+                    else if (status == (int)OPUSSMS.SMSStatus.SENT_AND_ANSWERED)
                     {
                         // Answered mapping. The 17, 18 and 20 group becomes 20, the 129, 130 and
                         // 132 group becomes 132, and anything else becomes 4.
@@ -897,7 +897,7 @@ namespace RALLAVIK.SMSService
                                 drSms["Status"] = 132;
                                 break;
                             default:
-                                drSms["Status"] = 4;
+                                drSms["Status"] = (int)OPUSSMS.SMSStatus.SENT_AND_ANSWERED;
                                 break;
                         }
                     }
@@ -935,7 +935,7 @@ namespace RALLAVIK.SMSService
                 string strErrmessage = string.Format("Missing SMS settings for BusinessID = {0}", businessId);
                 EventLog.WriteEntry(strErrmessage, System.Diagnostics.EventLogEntryType.Error, 1011);
                 drSms["MessageLabel"] = GeneralFunctions.Truncate(strErrmessage, 50);
-                drSms["Status"] = 8;
+                drSms["Status"] = (int)OPUSSMS.SMSStatus.FAILURE;
                 // Aborting processing of this row.
                 return;
             }
@@ -944,7 +944,7 @@ namespace RALLAVIK.SMSService
                 string strErrmessage = string.Format("SMS are deactivated for BusinessID = {0}", businessId);
                 EventLog.WriteEntry(strErrmessage, System.Diagnostics.EventLogEntryType.Error, 1019);
                 drSms["MessageLabel"] = GeneralFunctions.Truncate(strErrmessage, 50);
-                drSms["Status"] = 8;
+                drSms["Status"] = (int)OPUSSMS.SMSStatus.FAILURE;
                 // Aborting processing of this row.
                 return;
             }
@@ -953,7 +953,7 @@ namespace RALLAVIK.SMSService
                 string strErrmessage = string.Format("Unknown SMS supplier ID = {0}", smsSettings.SmsSupplierIdInteger);
                 EventLog.WriteEntry(strErrmessage, System.Diagnostics.EventLogEntryType.Error, 1011);
                 drSms["MessageLabel"] = GeneralFunctions.Truncate(strErrmessage, 50);
-                drSms["Status"] = 8;
+                drSms["Status"] = (int)OPUSSMS.SMSStatus.FAILURE;
                 // Aborting processing of this row.
                 return;
             }
@@ -962,7 +962,7 @@ namespace RALLAVIK.SMSService
                 string strErrmessage = string.Format("Incomplete SMS settings for BusinessID = {0}", businessId);
                 EventLog.WriteEntry(strErrmessage, System.Diagnostics.EventLogEntryType.Error, 1011);
                 drSms["MessageLabel"] = GeneralFunctions.Truncate(strErrmessage, 50);
-                drSms["Status"] = 8;
+                drSms["Status"] = (int)OPUSSMS.SMSStatus.FAILURE;
                 // Aborting processing of this row.
                 return;
             }
@@ -1024,7 +1024,7 @@ namespace RALLAVIK.SMSService
                     drSms["MessageText"] = GeneralFunctions.Truncate(response.MessageText, 50);
                     drSms["Sent"] = response.SendDatetime;
                     drSms["ExternalID"] = response.Timestamp;
-                    drSms["Status"] = 2;
+                    drSms["Status"] = (int)OPUSSMS.SMSStatus.SENT;
                     //Update in database here to ensure that the webserver doesnt capture its own messages before we are ready. (SMS failed...)
                     OPUSSMSDataAccess.UpdateSMSToBase(strConn, dataset);
 
@@ -1053,14 +1053,14 @@ namespace RALLAVIK.SMSService
                 }
 
                 // Update dataset with SMS send result
-                drSms["SMS_SupplierId"] = (short)(int)smsSettings.SmsSupplierId;
+                drSms["SMS_SupplierId"] = (short)smsSettings.SmsSupplierId;
 
                 // A non-blank error label from either gateway marks the row failed with status 8.
                 // Exceptions are marked with status 32 in the catch block below.
                 if (!string.IsNullOrWhiteSpace(response.ErrorLabel))
                 {
                     drSms["MessageLabel"] = GeneralFunctions.Truncate(response.ErrorLabel, 50);
-                    drSms["Status"] = 8;
+                    drSms["Status"] = (int)OPUSSMS.SMSStatus.FAILURE;
                 }
                 else
                 {
@@ -1068,14 +1068,14 @@ namespace RALLAVIK.SMSService
                     drSms["MessageText"] = GeneralFunctions.Truncate(response.MessageText, 50);
                     drSms["Sent"] = response.SendDatetime;
                     drSms["ExternalID"] = response.Timestamp;
-                    drSms["Status"] = 2;
+                    drSms["Status"] = (int)OPUSSMS.SMSStatus.SENT;
                 }
             }
             catch (Exception ex)
             {
-                drSms["SMS_SupplierId"] = (short)(int)smsSettings.SmsSupplierId;
+                drSms["SMS_SupplierId"] = (short)smsSettings.SmsSupplierId;
                 drSms["MessageLabel"] = GeneralFunctions.Truncate(ex.Message, 50);
-                drSms["Status"] = 32;  //Error
+                drSms["Status"] = (int)OPUSSMS.SMSStatus.EXCEPTION;
                 // The results of the rows sent before this one, and this row's error, are saved
                 // before the error ends the pass for this database.
                 OPUSSMSDataAccess.UpdateSMSToBase(strConn, dataset);
@@ -1202,7 +1202,7 @@ namespace RALLAVIK.SMSService
             else
             {
                 // account are already tested and we don't need to test it again, can save a httprequest by getting the saved dataset
-                dsAccountInfo = testedAccountsTwentyFirst[accountUniqueId] as DataSet;
+                dsAccountInfo = testedAccountsTwentyFirst[accountUniqueId];
             }
 
             // A response without an "account" table or a "result" table leaves the row untouched.
@@ -1240,8 +1240,8 @@ namespace RALLAVIK.SMSService
             drSmsSettings["GWFailTime"] = DBNull.Value;
 
             // The second gateway reports no balance, so the sent count comes from the database,
-            // counting SMS with status 2.
-            int sentCount = OPUSSMSDataAccess.GetSentSMSCountFromDatabase(connectionString, 2);
+            // counting the SMS sent through it.
+            int sentCount = OPUSSMSDataAccess.GetSentSMSCountFromDatabase(connectionString, (int)SMS_SupplierId.LinkMobility);
 
             drSmsSettings["NoOfSentSMS"] = sentCount;
         }
@@ -1272,7 +1272,7 @@ namespace RALLAVIK.SMSService
 
                 // Connection 1 tags replies and delivery reports from this gateway. The other
                 // gateway uses 2.
-                short connection = 1;
+                short connection = (short)SMS_SupplierId.TwentyFirst;
 
                 long latestAnswerProcessing = Settings.SettingsHandler.ConfigObject.GetLatestSuccessfulAnswerProcessing();
                 long timestamp;
@@ -1324,7 +1324,6 @@ namespace RALLAVIK.SMSService
                                     long timeStamp = Convert.ToInt64(strReplyTime);
                                     long collectedTime = Convert.ToInt64(strcollectedTime);
 
-                                    timeStamp = Convert.ToInt64(strReplyTime);
                                     DateTime answerTime = GetTimeFromTimeStamp(timeStamp);
                                     // The string "0" means the gateway recorded no collection
                                     // time, so the current local time is used instead.
@@ -1475,7 +1474,7 @@ namespace RALLAVIK.SMSService
             dsSMSReply ds = new dsSMSReply();
             // Connection 2 tags rows and delivery updates as coming from the second gateway. The
             // first gateway uses 1, and the two must stay distinct.
-            short connection = 2;
+            short connection = (short)SMS_SupplierId.LinkMobility;
 
             foreach (LinkMobilityService_MO.reply reply in replyList)
             {

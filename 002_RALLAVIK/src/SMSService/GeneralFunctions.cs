@@ -839,27 +839,27 @@ namespace RALLAVIK.SMSService
                 switch (howtocompare.ToLower())
                 {
                     case "m":
-                        diff = Convert.ToDouble(TS.TotalMinutes);
+                        diff = TS.TotalMinutes;
                         break;
                     case "s":
-                        diff = Convert.ToDouble(TS.TotalSeconds);
+                        diff = TS.TotalSeconds;
                         break;
                     case "t":
                         diff = Convert.ToDouble(TS.Ticks);
                         break;
                     case "mm":
-                        diff = Convert.ToDouble(TS.TotalMilliseconds);
+                        diff = TS.TotalMilliseconds;
                         break;
                     case "yyyy":
                         // A year is taken as 365 days, so 730 days gives 2.0.
-                        diff = Convert.ToDouble(TS.TotalDays / 365);
+                        diff = TS.TotalDays / 365;
                         break;
                     case "q":
                         // This divides years by 4, so 730 days gives 0.5.
                         diff = Convert.ToDouble((TS.TotalDays / 365) / 4);
                         break;
                     default:
-                        diff = Convert.ToDouble(TS.TotalDays);
+                        diff = TS.TotalDays;
                         break;
 
                 }

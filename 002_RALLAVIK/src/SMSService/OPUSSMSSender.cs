@@ -871,7 +871,6 @@ namespace RALLAVIK.SMSService
                         // lngReceived keeps the raw received timestamp and is stored with the
                         // reply. lngTimeStamp is reused below for the collected time.
                         long lngReceived = lngTimeStamp;
-                        lngTimeStamp = Convert.ToInt64(strTimeStamp);
                         DateTime dtmReceived = GetTimeFromTimeStamp(lngTimeStamp);
                         strTimeStamp = Row["collectedTimeStamp"].ToString();
                         // "0" marks a reply the gateway has not recorded as collected. In that

@@ -47,7 +47,7 @@ namespace RALLAVIK.SMSServiceClient
         {
             get
             {
-                return _serviceController.ServiceName.ToString();
+                return _serviceController.ServiceName;
             }
         }
 

@@ -1008,15 +1008,15 @@ namespace RALLAVIK.SMSServiceClient
                 chkExceptionSaturday.Checked = false;
                 chkExceptionSunday.Checked = false;
             }
-            if ((excInt & 1) == 1)
+            if ((excInt & (int)SendExceptions.timeInterval) == (int)SendExceptions.timeInterval)
             {
                 chkExceptionTime.Checked = true;
             }
-            if ((excInt & 2) == 2)
+            if ((excInt & (int)SendExceptions.saturday) == (int)SendExceptions.saturday)
             {
                 chkExceptionSaturday.Checked = true;
             }
-            if ((excInt & 4) == 4)
+            if ((excInt & (int)SendExceptions.sunday) == (int)SendExceptions.sunday)
             {
                 chkExceptionSunday.Checked = true;
             }
@@ -1058,15 +1058,15 @@ namespace RALLAVIK.SMSServiceClient
             // bitwise OR. Quiet hours plus Saturday gives 3.
             if (chkExceptionTime.Checked)
             {
-                excInt += 1;
+                excInt += (int)SendExceptions.timeInterval;
             }
             if (chkExceptionSaturday.Checked)
             {
-                excInt += 2;
+                excInt += (int)SendExceptions.saturday;
             }
             if (chkExceptionSunday.Checked)
             {
-                excInt += 4;
+                excInt += (int)SendExceptions.sunday;
             }
 
             tmpConfigObject.SendExceptions = excInt;
