@@ -1,5 +1,5 @@
 -- A small example booking database for the SMS service, made on the schema
--- (001_RALLAVIKSMSService/sql/schema.sql). Secrets are the Blowfish ciphers of the gateway
+-- (RALLAVIKSMSService/sql/schema.sql). Secrets are the Blowfish ciphers of the gateway
 -- stand-ins' example accounts: 21st remote id remote-1, LinkMobility salon / secret / 42.
 INSERT INTO RegSetting (Setting_ID, SettingValue) VALUES (25, '47')
 -- Business 1 sends through 21st, 2 through LinkMobility, 3 is inactive, 4 has no settings and 5
