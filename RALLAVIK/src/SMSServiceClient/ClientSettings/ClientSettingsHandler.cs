@@ -104,8 +104,8 @@ namespace RALLAVIK.SMSServiceClient.ClientSettings
             uint pid = 0;
             // Scans every installed service and matches on executable path rather than service
             // name, so only a service installed from this client's own folder is used.
-            using (ManagementObjectSearcher Sercher = new System.Management.ManagementObjectSearcher("SELECT * FROM Win32_Service"))
-                foreach (ManagementObject service in Sercher.Get())
+            using (ManagementObjectSearcher searcher = new System.Management.ManagementObjectSearcher("SELECT * FROM Win32_Service"))
+                foreach (ManagementObject service in searcher.Get())
                 {
                     try
                     {
