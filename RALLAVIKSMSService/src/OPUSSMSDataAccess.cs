@@ -431,15 +431,12 @@ namespace RALLAVIK.SMSService
         /// </summary>
         internal static DataSet GetSMSFromDataBase(string connString, DateTime sundayTom, bool isCheck = false)
         {
-            int sundayTomYear = sundayTom.Year;
-            int sundayTomMonth = sundayTom.Month;
-            int sundayTomDay = sundayTom.Day;
             // Format "s" gives a sortable ISO string (yyyy-MM-ddTHH:mm:ss) without fractions. SQL
             // Server converts it the same way under any language setting.
-            var sundayTomTimeMinMin = new DateTime(sundayTomYear, sundayTomMonth, sundayTomDay, 0, 0, 0, 0).ToString("s");
+            var sundayTomMidnight = new DateTime(sundayTom.Year, sundayTom.Month, sundayTom.Day, 0, 0, 0, 0).ToString("s");
             // The upper bound is the passed time itself, not the end of the day. A midnight value
             // makes the range a single instant.
-            var sundayTomTimeMaxMax = sundayTom.ToString("s");
+            var timeSunday = sundayTom.ToString("s");
 
             var dsSelect = new DataSet();
 
@@ -500,8 +497,8 @@ namespace RALLAVIK.SMSService
             var daSelect = new SqlDataAdapter(strSqlSelect, scnSelect);
             // AddWithValue sends these as strings, so SQL Server converts them when comparing with
             // Scheduled.
-            daSelect.SelectCommand.Parameters.AddWithValue("@SundayFrom", sundayTomTimeMinMin);
-            daSelect.SelectCommand.Parameters.AddWithValue("@SundayTo", sundayTomTimeMaxMax);
+            daSelect.SelectCommand.Parameters.AddWithValue("@SundayFrom", sundayTomMidnight);
+            daSelect.SelectCommand.Parameters.AddWithValue("@SundayTo", timeSunday);
 
             // Unlike the overload without dates, a failed open here is not written to the event
             // log.
@@ -542,16 +539,10 @@ namespace RALLAVIK.SMSService
         /// </summary>
         internal static DataSet GetSMSFromDataBase(string connString, DateTime saturdayTom, DateTime sundayTom, bool isCheck = false)
         {
-            int saturdayTomYear = saturdayTom.Year;
-            int saturdayTomMonth = saturdayTom.Month;
-            int saturdayTomDay = saturdayTom.Day;
-            var saturdayTomTimeMinMin = new DateTime(saturdayTomYear, saturdayTomMonth, saturdayTomDay, 0, 0, 0, 0).ToString("s");
-            var saturdayTomTimeMaxMax = saturdayTom.ToString("s");
-            int sundayTomYear = sundayTom.Year;
-            int sundayTomMonth = sundayTom.Month;
-            int sundayTomDay = sundayTom.Day;
-            var sundayTomTimeMinMin = new DateTime(sundayTomYear, sundayTomMonth, sundayTomDay, 0, 0, 0, 0).ToString("s");
-            var sundayTomTimeMaxMax = sundayTom.ToString("s");
+            var saturdayTomMidnight = new DateTime(saturdayTom.Year, saturdayTom.Month, saturdayTom.Day, 0, 0, 0, 0).ToString("s");
+            var timeSaturday = saturdayTom.ToString("s");
+            var sundayTomMidnight = new DateTime(sundayTom.Year, sundayTom.Month, sundayTom.Day, 0, 0, 0, 0).ToString("s");
+            var timeSunday = sundayTom.ToString("s");
 
             var dsSelect = new DataSet();
 
@@ -614,10 +605,10 @@ namespace RALLAVIK.SMSService
 
 
             var daSelect = new SqlDataAdapter(strSqlSelect, scnSelect);
-            daSelect.SelectCommand.Parameters.AddWithValue("@SaturdayFrom", saturdayTomTimeMinMin);
-            daSelect.SelectCommand.Parameters.AddWithValue("@SaturdayTo", saturdayTomTimeMaxMax);
-            daSelect.SelectCommand.Parameters.AddWithValue("@SundayFrom", sundayTomTimeMinMin);
-            daSelect.SelectCommand.Parameters.AddWithValue("@SundayTo", sundayTomTimeMaxMax);
+            daSelect.SelectCommand.Parameters.AddWithValue("@SaturdayFrom", saturdayTomMidnight);
+            daSelect.SelectCommand.Parameters.AddWithValue("@SaturdayTo", timeSaturday);
+            daSelect.SelectCommand.Parameters.AddWithValue("@SundayFrom", sundayTomMidnight);
+            daSelect.SelectCommand.Parameters.AddWithValue("@SundayTo", timeSunday);
 
             scnSelect.Open();
 

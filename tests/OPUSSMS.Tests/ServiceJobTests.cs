@@ -9,7 +9,7 @@ using Xunit;
 
 namespace OPUSSMS.Tests
 {
-    /// <summary>The service's jobs (S4 to S8, S10) against the SQL and gateway stand-ins.</summary>
+    /// <summary>The service's passes, commands, pause and continue, and error log against the SQL and gateway stand-ins.</summary>
     [Collection("Settings")]
     public class ServiceJobTests
     {

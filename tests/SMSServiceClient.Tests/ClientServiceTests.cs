@@ -16,7 +16,7 @@ using Xunit;
 
 namespace SMSServiceClient.Tests
 {
-    /// <summary>The client's jobs against the service hosted by the SCM stand-in.</summary>
+    /// <summary>The client against the service hosted by the SCM stand-in.</summary>
     public class ClientServiceTests
     {
         private static void Click(object form, string handler)

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace SMSServiceClient.Tests
 {
-    /// <summary>The jobs that read and save the service's settings through its settings pipe.</summary>
+    /// <summary>Reading and saving the service's settings through its settings pipe.</summary>
     public class ClientSettingsTests
     {
         private static void Click(object form, string handler, EventArgs args = null)
