@@ -27,7 +27,7 @@ namespace RALLAVIK.SMSService
 
         private static bool _includeSaturday = false;
         private static bool _includeSunday = false;
-        private static bool _isIsland = false;
+        private static bool _isIceland = false;
 
         private static GeneralFunctions _generalFunctions = new GeneralFunctions();
 
@@ -292,9 +292,9 @@ namespace RALLAVIK.SMSService
                 }
 
                 int dcs = 0;
-                // _isIsland is set per database in ProcessSMS before any row is sent, so the data
+                // _isIceland is set per database in ProcessSMS before any row is sent, so the data
                 // coding comes from the country of the database currently being processed.
-                if (_isIsland)
+                if (_isIceland)
                 {
                     dcs = 8;
                 }
@@ -460,7 +460,7 @@ namespace RALLAVIK.SMSService
 
         /// <summary>
         /// Both the scheduled run and the manual run take LockObject. Runs never overlap, and the
-        /// static report caches and _isIsland are shared by only one run at a time.
+        /// static report caches and _isIceland are shared by only one run at a time.
         /// </summary>
         internal static void ProcessSMS()
         {
@@ -663,7 +663,7 @@ namespace RALLAVIK.SMSService
             }
             // The country id is read per database. It decides the data coding used by every send
             // to the second gateway for this database.
-            _isIsland = (dbSetting.CountryId == 64);
+            _isIceland = (dbSetting.CountryId == 64);
 
 
             try
